@@ -50,7 +50,7 @@ internal static class AppUpdater
 
             if (enabled)
             {
-                var exe = Environment.ProcessPath ?? System.Windows.Forms.Application.ExecutablePath;
+                var exe = System.Windows.Forms.Application.ExecutablePath;
                 // The path is quoted so a folder with spaces still parses as one command; --tray
                 // is passed on every Windows start.
                 key.SetValue(AutoStartValueName, "\"" + exe + "\" --tray", Microsoft.Win32.RegistryValueKind.String);

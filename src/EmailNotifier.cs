@@ -32,7 +32,7 @@ internal static class EmailNotifier
         }
 
         var toAddresses = new MailAddressCollection();
-        foreach (var part in settings.EmailToAddress.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        foreach (var part in settings.EmailToAddress.Split(',').Select(p => p.Trim()).Where(p => p.Length > 0))
         {
             try
             {

@@ -74,7 +74,7 @@ public class GaugeControl : Panel
         // Out-of-range readings pin to an end: on 0..100, 150 gives 1 and -5 gives 0. Example: 45
         // on 0..100 gives 0.45, drawn at 135 + 270 × 0.45 = 256.5°. A null value targets 0, so the
         // arc animates back to empty.
-        var clamped = Math.Clamp(_value.Value, Minimum, Maximum);
+        var clamped = Math.Min(Math.Max(_value.Value, Minimum), Maximum);
         if (Maximum <= Minimum) return 0f;
         return (float)((clamped - Minimum) / (Maximum - Minimum));
     }

@@ -301,7 +301,7 @@ public partial class MainForm : Form
         try
         {
             if (_settings.TurnOffUpsOutputOnShutdown)
-                await TurnOffUpsOutputBeforeShutdownAsync();
+                await DisableUpsOutputOnCloseAsync();
 
             ExecuteShutdown(reason);
         }
@@ -321,7 +321,7 @@ public partial class MainForm : Form
 
         // A case-insensitive substring match on the version reply. Passing clears the grace time,
         // so later calls return immediately.
-        if (_upsVersionText.Contains("IPS", StringComparison.OrdinalIgnoreCase))
+        if (_upsVersionText.IndexOf("IPS", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             _brandLockGraceUntil = null;
             return;
@@ -344,7 +344,7 @@ public partial class MainForm : Form
         var message = Loc.T("請使用本公司產品");
         MessageBox.Show(this, message, Loc.T("錯誤"), MessageBoxButtons.OK, MessageBoxIcon.Error);
         _dataLogger?.LogEvent(Loc.T("錯誤"), message, DateTime.Now);
-        Disconnect(preserveError: true);
+        Disconnect(userInitiated: true);
     }
 
     private void ExecuteShutdown(string reason)

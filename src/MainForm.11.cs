@@ -24,7 +24,7 @@ namespace UpsMonitor
             }
 
             // Not awaited, so the load continues while the update check runs.
-            AppUpdater.CheckForUpdatesAsync(silentOnResult: false);
+            AppUpdater.CheckForUpdatesAsync(manual: false);
 
             await AutoReconnectIfDisconnectedAsync();
 
@@ -76,7 +76,7 @@ namespace UpsMonitor
             }
         }
 
-        private async Task PollOnceAsync()
+        private async Task PollAsync()
         {
             var transportWhenStarted = _transport;
             if (transportWhenStarted is null || _pollInFlight) return;
@@ -187,7 +187,7 @@ namespace UpsMonitor
                     {
                         ShowMessage(Loc.T("連線失敗(請確認 UPS 的 USB 排線已正確插好)"));
                         _dataLogger?.LogEvent(Loc.T("錯誤"), Loc.T("連線失敗(請確認 UPS 的 USB 排線已正確插好)"), DateTime.Now);
-                        Disconnect(initiatedByUser: false);
+                        Disconnect(userInitiated: false);
                         return;
                     }
                     if (noEchoBack)
@@ -199,7 +199,7 @@ namespace UpsMonitor
                         {
                             ShowMessage(Loc.T("讀取逾時,請重新連接USB數據線。"));
                             _dataLogger?.LogEvent(Loc.T("錯誤"), Loc.T("讀取逾時,請重新連接USB數據線。"), DateTime.Now);
-                            Disconnect(initiatedByUser: false);
+                            Disconnect(userInitiated: false);
                             return;
                         }
                     }
@@ -241,7 +241,7 @@ namespace UpsMonitor
                     _consecutivePollFailures++;
                     if (_consecutivePollFailures >= MaxConsecutivePollFailuresBeforeAutoDisconnect)
                     {
-                        Disconnect(initiatedByUser: false);
+                        Disconnect(userInitiated: false);
                     }
                 }
             }

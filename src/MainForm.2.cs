@@ -13,10 +13,152 @@ public partial class MainForm : Form
 {
     public MainForm()
     {
-        // Reading Handle forces the window handle to be created, so DeviceDpi and
+        // Every part is created here first; the Build* methods below only fill and place them.
+        _settings = AppSettings.Load();
+        _dataLogger = CreateDataLogger();
+        _scheduleStore = ScheduleStore.Load();
+        _autoShutdownMonitor = new AutoShutdownMonitor();
+        // One poll a second: 15 failed polls, or a failing streak of about 20 s, end the session.
+        _pollTimer = new() { Interval = 1000 };
+        _autoReconnectTimer = new() { Interval = 5000 };
+        // 24 steps per 2.4 s pulse.
+        _trendPulseTimer = new() { Interval = 100 };
+        _trendPulseClock = System.Diagnostics.Stopwatch.StartNew();
+        _selectedTrendKey = "input";
+        _connectedDeviceLabel = Loc.T("USB HID  ·  尚未連線");
+        _upsVersionText = "";
+        _trendCurrentRecords = new List<MetricRecord>();
+        _trendCurrentXs = Array.Empty<double>();
+        _historyCurrentRecords = new List<MetricRecord>();
+        _historyCurrentXs = Array.Empty<double>();
+        _historyMonthEvents = new List<EventRecord>();
+        _trendMetrics = new();
+        _historySeriesVisible = new Dictionary<string, bool>();
+
+        // Header: logo, hero card, and the right column with the buttons and the event log.
+        _headerPanel = new Panel { Dock = DockStyle.Top, Height = HeaderHeight, BackColor = ColorHeaderBg };
+        _headerAccentBar = new Panel { Dock = DockStyle.Bottom, Height = SidebarDividerWidth, BackColor = ColorCardBorder };
+        _picLogo = new PictureBox();
+        _lblLogoFallback = new Label();
+        _heroPanel = new DoubleBufferedPanel();
+        _lblHeroIcon = new Label();
+        _lblHeroTitle = new Label();
+        _lblHeroSubtitle = new Label();
+        _headerRightPanel = new Panel { Location = new Point(630, 4), Size = new Size(DesignWidth - 630 - PageX, HeaderHeight - 8) };
+        _btnConnect = new Button();
+        _btnLanguage = new Button();
+        _languageMenu = new ContextMenuStrip();
+        _dotConnection = new DotIndicator();
+        _lblConnectionStatus = new Label();
+        _lblDeviceSub = new Label();
+        _txtEventLog = new TextBox();
+        _messagePanel = new Panel();
+        _messageAccent = new Panel();
+        _lblMessage = new Label();
+
+        // Sidebar and the page host beside it.
+        _sidebarNav = new SidebarNav { Dock = DockStyle.Left, Width = SidebarWidth };
+        _sidebarDivider = new Panel { Dock = DockStyle.Left, Width = SidebarDividerWidth, BackColor = ColorCardBorder };
+        _pageHost = new Panel { Dock = DockStyle.Fill, BackColor = ColorBgPage };
+        Panel NewPage() => new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = ColorBgPage, Visible = false };
+        _pageCurrentStatus = NewPage();
+        _pageBasicInfo = NewPage();
+        _pageDeviceControl = NewPage();
+        _pageOtherSettings = NewPage();
+        _pageSchedule = NewPage();
+        _pageShutdownSettings = NewPage();
+        _pageAlertThresholds = NewPage();
+        _pageEmailSettings = NewPage();
+
+        // Current Status: three tabs over the diagram, gauge and trend pages.
+        _subTabBar = new SegmentedTabControl(Loc.T("圖示"), Loc.T("儀錶"), Loc.T("曲線")) { Location = new Point(PageX, 16), Size = new Size(360, 36) };
+        _subPageHost = new Panel { Location = new Point(0, 64), Size = new Size(PageContentWidth, DesignHeight - HeaderHeight - 64) };
+        _pageDiagram = NewPage();
+        _pageGauges = NewPage();
+        _pageTrend = NewPage();
+        _powerFlowPanel = new PowerFlowPanel();
+        _flagsFlow = new FlowLayoutPanel { AutoSize = true };
+        _gaugeInputVoltage = new GaugeControl();
+        _gaugeOutputVoltage = new GaugeControl();
+        _gaugeLoad = new GaugeControl();
+        _gaugeFrequency = new GaugeControl();
+        _gaugeTemperature = new GaugeControl();
+        _gaugeBatteryCapacity = new GaugeControl();
+        _trendListPanel = new Panel { Location = new Point(PageX - 14, 0), Size = new Size(208, 500) };
+        _trendStatsPanel = new Panel { Location = new Point(PageX + 208, 0), Size = new Size(480, 56) };
+        _trendPlot = new() { Location = new Point(PageX + 208, 60), Size = new Size(PageContentWidth - PageX * 2 - 208, 440) };
+        _trendHoverBox = new DoubleBufferedPanel { Visible = false, BackColor = Color.Transparent };
+
+        // History: chart, events calendar and self-test log tabs.
+        _historySubTabBar = new SegmentedTabControl(Loc.T("數據曲線"), Loc.T("事件記錄"), Loc.T("自測紀錄")) { Location = new Point(PageX, 16), Size = new Size(360, 36) };
+        _historySubPageHost = new Panel { Location = new Point(0, 64), Size = new Size(PageContentWidth, DesignHeight - HeaderHeight - 64) };
+        _pageHistoryChart = NewPage();
+        _pageHistoryEvents = NewPage();
+        _pageHistorySelfTest = NewPage();
+        _historyLblRange = new Label();
+        _historyCmbRange = new ComboBox();
+        _historyBtnRefresh = new Button();
+        _historyLegendPanel = new Panel { Location = new Point(PageX, 0), Size = new Size(PageContentWidth - PageX * 2, 56) };
+        _historyFormsPlot = new() { Location = new Point(PageX, 60), Size = new Size(PageContentWidth - PageX * 2, 500) };
+        _historyHoverBox = new DoubleBufferedPanel { Visible = false, BackColor = Color.Transparent };
+        _historyCalendar = new HistoryCalendarControl();
+        _historyEventsDayLabel = new Label();
+        _historyLvEvents = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false };
+        _historyEventsContextMenu = new ContextMenuStrip();
+        _historyLvSelfTest = new ListView { View = View.Details, FullRowSelect = true, HideSelection = false };
+        _historySelfTestContextMenu = new ContextMenuStrip();
+        _selfTestChartPanel = new Panel();
+        _selfTestChartLabel = new Label { Dock = DockStyle.Top, Height = 40, TextAlign = ContentAlignment.MiddleLeft };
+        _selfTestFormsPlot = new() { Dock = DockStyle.Fill };
+
+        // Settings pages.
+        _numShutdownDelay = new NumericUpDown();
+        _radioShutdownActionShutdown = new RadioButton();
+        _radioShutdownActionHibernate = new RadioButton();
+        _chkTurnOffUpsOutput = new CheckBox();
+        _cmbUpsOutputOffDelay = new ComboBox();
+        _numShutdownGraceSeconds = new NumericUpDown();
+        _chkAutoStartOnBoot = new CheckBox();
+        _lblShutdownExample = new Label();
+        _numShutdownBatteryPercentThreshold = new NumericUpDown();
+        _chkShutdownBatteryPercentEnabled = new CheckBox();
+        _numLoadThreshold = new NumericUpDown();
+        _numTempThreshold = new NumericUpDown();
+        _numInputVoltageThreshold = new NumericUpDown();
+        _numOutputVoltageThreshold = new NumericUpDown();
+        _numFrequencyThreshold = new NumericUpDown();
+        _numBatteryCapacityThreshold = new NumericUpDown();
+        _chkLoadWarningEnabled = new CheckBox();
+        _chkTempWarningEnabled = new CheckBox();
+        _chkInputVoltageWarningEnabled = new CheckBox();
+        _chkOutputVoltageWarningEnabled = new CheckBox();
+        _chkFrequencyWarningEnabled = new CheckBox();
+        _chkBatteryCapacityWarningEnabled = new CheckBox();
+        _chkEmailEnabled = new CheckBox();
+        _txtSmtpHost = new TextBox();
+        _numSmtpPort = new NumericUpDown();
+        _chkSmtpSsl = new CheckBox();
+        _txtSmtpUsername = new TextBox();
+        _txtSmtpPassword = new TextBox();
+        _txtEmailTo = new TextBox();
+        _btnTestEmail = new Button();
+        _lblTestEmailResult = new Label();
+        _lvScheduleTasks = new ListView { View = View.Details, CheckBoxes = true, FullRowSelect = true, HideSelection = false };
+        _scheduleDayChecks = new CheckBox[7];
+        _dtpScheduleShutdown = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true };
+        _dtpScheduleRestore = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true };
+        _dtpSelfTestTime = new DateTimePicker { Format = DateTimePickerFormat.Custom, CustomFormat = "HH:mm", ShowUpDown = true };
+        _radioSelfTest10s = new RadioButton { Checked = true };
+        _radioSelfTestMinutes = new RadioButton();
+        _numSelfTestMinutes = new NumericUpDown { Minimum = 1, Maximum = 99, Value = 10 };
+        _trayIcon = new NotifyIcon();
+        _trayMenu = new ContextMenuStrip();
+
+        // Reading Handle forces the window handle to be created, so the DPI and
         // Screen.FromHandle below refer to the actual window and its monitor.
         _ = Handle;
-        _dpiScale = DeviceDpi / 96f;
+        using (var dpiGraphics = CreateGraphics())
+            _dpiScale = dpiGraphics.DpiX / 96f;
         // The auto-start registration is brought in line with the saved setting on every launch.
         AppUpdater.SetAutoStartEnabled(_settings.AutoStartOnBoot);
 
@@ -69,7 +211,7 @@ public partial class MainForm : Form
             // For example, a 1920x1040 work area and a 1500x1000 client give min(0.739, 0.600) =
             // 0.600, which is clamped to 0.85. The window is never enlarged and never shrunk below
             // 85%.
-            fitScale = Math.Clamp(fitScale, 0.85f, 1.0f);
+            fitScale = Math.Min(Math.Max(fitScale, 0.85f), 1.0f);
             // Factors this close to 1 skip the rescale.
             if (fitScale < 0.999f)
             {
@@ -175,10 +317,10 @@ public partial class MainForm : Form
     {
         if (m.Msg == Program.WmShowMainWindow)
         {
-            // TickCount64 counts milliseconds since system start. When this instance started
+            // The Stopwatch timestamp counts from system start. When this instance started
             // minimized to the tray, show requests arriving in the first 180 s after boot are
             // ignored and the window stays hidden.
-            if (!Program.StartMinimizedToTray || Environment.TickCount64 >= 180_000)
+            if (!Program.StartMinimizedToTray || System.Diagnostics.Stopwatch.GetTimestamp() >= 180 * System.Diagnostics.Stopwatch.Frequency)
             {
                 RestoreFromTray();
             }

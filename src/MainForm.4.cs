@@ -7,6 +7,21 @@ using UpsMonitor.PowerLink.Models;
 using UpsMonitor.PowerLink.Protocol;
 using WinFormsColor = System.Drawing.Color;
 using WinFormsFont = System.Drawing.Font;
+using WinForms_Point = System.Drawing.Point;
+using WinForms_Size = System.Drawing.Size;
+using WinForms_Label = System.Windows.Forms.Label;
+using WinForms_Panel = System.Windows.Forms.Panel;
+using WinForms_Button = System.Windows.Forms.Button;
+using WinForms_RadioButton = System.Windows.Forms.RadioButton;
+using WinForms_NumericUpDown = System.Windows.Forms.NumericUpDown;
+using WinForms_Color = System.Drawing.Color;
+using WinForms_ContentAlignment = System.Drawing.ContentAlignment;
+using WinForms_Cursors = System.Windows.Forms.Cursors;
+using WinForms_DockStyle = System.Windows.Forms.DockStyle;
+using WinForms_FlatStyle = System.Windows.Forms.FlatStyle;
+using WinForms_FontStyle = System.Drawing.FontStyle;
+using WinForms_Padding = System.Windows.Forms.Padding;
+using AxisRules = ScottPlot.AxisRules;
 
 namespace UpsMonitor;
 

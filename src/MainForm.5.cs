@@ -331,7 +331,7 @@ public partial class MainForm : Form
         _chkEmailEnabled.Location = new Point(x, top);
         _chkEmailEnabled.Checked = _settings.EmailNotificationsEnabled;
         // Every setting below is saved as soon as it changes; text boxes save on each keystroke.
-        _chkEmailEnabled.CheckedChanged += (_, _) => { _settings.EmailNotificationsEnabled = _chkEmailEnabled.Checked; AppSettings.Save(_settings); };
+        _chkEmailEnabled.CheckedChanged += (_, _) => { _settings.EmailNotificationsEnabled = _chkEmailEnabled.Checked; _settings.Save(); };
         page.Controls.Add(_chkEmailEnabled);
         top += 30;
 
@@ -349,7 +349,7 @@ public partial class MainForm : Form
         _txtSmtpHost.Text = _settings.SmtpHost;
         // Host, user name and recipients are trimmed before storing; the password is stored
         // exactly as typed.
-        _txtSmtpHost.TextChanged += (_, _) => { _settings.SmtpHost = _txtSmtpHost.Text.Trim(); AppSettings.Save(_settings); };
+        _txtSmtpHost.TextChanged += (_, _) => { _settings.SmtpHost = _txtSmtpHost.Text.Trim(); _settings.Save(); };
         page.Controls.Add(_txtSmtpHost);
         var portX = x + _txtSmtpHost.Width + 24;
         // The helper places labels at x, so this label is moved to the port column; top - 22 is
@@ -361,8 +361,8 @@ public partial class MainForm : Form
         _numSmtpPort.Location = new Point(portX, top);
         // Minimum and Maximum are set first, and the stored value is clamped, because
         // NumericUpDown throws when Value falls outside them.
-        _numSmtpPort.Value = Math.Clamp(_settings.SmtpPort, 1, 65535);
-        _numSmtpPort.ValueChanged += (_, _) => { _settings.SmtpPort = (int)_numSmtpPort.Value; AppSettings.Save(_settings); };
+        _numSmtpPort.Value = Math.Min(Math.Max(_settings.SmtpPort, 1), 65535);
+        _numSmtpPort.ValueChanged += (_, _) => { _settings.SmtpPort = (int)_numSmtpPort.Value; _settings.Save(); };
         page.Controls.Add(_numSmtpPort);
         var sslX = portX + _numSmtpPort.Width + 24;
         _chkSmtpSsl.Text = Loc.T("使用 SSL/TLS");
@@ -372,7 +372,7 @@ public partial class MainForm : Form
         // Shifted down 2 pixels to line up with the text boxes in the same row.
         _chkSmtpSsl.Location = new Point(sslX, top + 2);
         _chkSmtpSsl.Checked = _settings.SmtpUseSsl;
-        _chkSmtpSsl.CheckedChanged += (_, _) => { _settings.SmtpUseSsl = _chkSmtpSsl.Checked; AppSettings.Save(_settings); };
+        _chkSmtpSsl.CheckedChanged += (_, _) => { _settings.SmtpUseSsl = _chkSmtpSsl.Checked; _settings.Save(); };
         page.Controls.Add(_chkSmtpSsl);
         top += 42;
 
@@ -382,7 +382,7 @@ public partial class MainForm : Form
         _txtSmtpUsername.Size = new Size(320, 24);
         _txtSmtpUsername.Location = new Point(x, top);
         _txtSmtpUsername.Text = _settings.SmtpUsername;
-        _txtSmtpUsername.TextChanged += (_, _) => { _settings.SmtpUsername = _txtSmtpUsername.Text.Trim(); AppSettings.Save(_settings); };
+        _txtSmtpUsername.TextChanged += (_, _) => { _settings.SmtpUsername = _txtSmtpUsername.Text.Trim(); _settings.Save(); };
         page.Controls.Add(_txtSmtpUsername);
         top += 42;
 
@@ -393,7 +393,7 @@ public partial class MainForm : Form
         _txtSmtpPassword.Location = new Point(x, top);
         _txtSmtpPassword.UseSystemPasswordChar = true;
         _txtSmtpPassword.Text = _settings.SmtpPassword;
-        _txtSmtpPassword.TextChanged += (_, _) => { _settings.SmtpPassword = _txtSmtpPassword.Text; AppSettings.Save(_settings); };
+        _txtSmtpPassword.TextChanged += (_, _) => { _settings.SmtpPassword = _txtSmtpPassword.Text; _settings.Save(); };
         page.Controls.Add(_txtSmtpPassword);
         top += 28;
         var passwordHintText = Loc.T("建議使用信箱的應用程式專用密碼,不要用帳號本身的登入密碼。");
@@ -408,7 +408,7 @@ public partial class MainForm : Form
         _txtEmailTo.Size = new Size(320, 24);
         _txtEmailTo.Location = new Point(x, top);
         _txtEmailTo.Text = _settings.EmailToAddress;
-        _txtEmailTo.TextChanged += (_, _) => { _settings.EmailToAddress = _txtEmailTo.Text.Trim(); AppSettings.Save(_settings); };
+        _txtEmailTo.TextChanged += (_, _) => { _settings.EmailToAddress = _txtEmailTo.Text.Trim(); _settings.Save(); };
         page.Controls.Add(_txtEmailTo);
         top += 28;
         var toHintText = Loc.T("可用逗號分隔填多個收件人。");

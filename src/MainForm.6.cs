@@ -347,7 +347,7 @@ public partial class MainForm : Form
 
     // Whether the message records a cancelled self-test
     private static bool IsCancelTestMessage(string message) =>
-        message.Contains("取消自測") || message.Contains("Cancel self-test", StringComparison.OrdinalIgnoreCase);
+        message.Contains("取消自測") || message.IndexOf("Cancel self-test", StringComparison.OrdinalIgnoreCase) >= 0;
 
     // Content column simplifies "place test duration" into for example '10 秒測試';
     // if it is a battery-dead test add '測試電池到低電壓';
@@ -355,7 +355,7 @@ public partial class MainForm : Form
     private static string SimplifySelfTestContent(string message)
     {
         // The 10-second pattern is tested before the minute pattern, so it takes precedence.
-        if (Regex.IsMatch(message, @"10\s*(秒|Second|segundo)", RegexOptions.IgnoreCase))
+        if (Regex.IsMatch(message, @"10[\s-]*(秒|Second|segundo)", RegexOptions.IgnoreCase))
             return Loc.T("10 秒測試");
         // This takes the first number directly followed by a minute word. For example, "... 5
         // minute ..." becomes "5-Minute Test".
@@ -370,7 +370,7 @@ public partial class MainForm : Form
                 _ => $"{minutes} 分鐘測試"
             };
         }
-        if (message.Contains("低電壓") || message.Contains("battery-low", StringComparison.OrdinalIgnoreCase) || message.Contains("batería baja", StringComparison.OrdinalIgnoreCase))
+        if (message.Contains("低電壓") || message.IndexOf("battery-low", StringComparison.OrdinalIgnoreCase) >= 0 || message.IndexOf("batería baja", StringComparison.OrdinalIgnoreCase) >= 0)
             return Loc.T("測試電池到低電壓");
         return message;
     }

@@ -6,6 +6,7 @@ using ScottPlot;
 using UpsMonitor.Core;
 using Color = System.Drawing.Color;
 using Label = System.Windows.Forms.Label;
+using AxisRules = ScottPlot.AxisRules;
 
 namespace UpsMonitor;
 
@@ -466,7 +467,7 @@ public partial class MainForm : Form
             Enabled = true,
             Days = days,
             TestTime = _dtpSelfTestTime.Value.TimeOfDay,
-            TestType = _radioSelfTestMinutes.Checked ? SelfTestType.Minutes : SelfTestType.Quick10s,
+            TestType = _radioSelfTestMinutes.Checked ? ScheduledSelfTestType.Minutes : ScheduledSelfTestType.BatteryTest,
             TestMinutes = (int)_numSelfTestMinutes.Value
         };
         _scheduleStore.SelfTestTasks.Add(task);

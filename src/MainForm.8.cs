@@ -6,6 +6,9 @@ using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using ScottPlot;
 using UpsMonitor.Core;
+using Color = System.Drawing.Color;
+using FontStyle = System.Drawing.FontStyle;
+using Label = System.Windows.Forms.Label;
 
 namespace UpsMonitor;
 
@@ -128,7 +131,7 @@ public partial class MainForm : Form
         // NumericUpDown throws if Value falls outside Minimum..Maximum, so the stored setting is
         // clamped first. Like the other controls on this page, the value is set before the handler
         // is attached, so building the page triggers no save and no monitor update.
-        _numShutdownDelay.Value = (decimal)Math.Clamp(_settings.ShutdownDelayMinutes, 1, 60);
+        _numShutdownDelay.Value = (decimal)Math.Min(Math.Max(_settings.ShutdownDelayMinutes, 1), 60);
         _numShutdownDelay.Size = new Size(56, PageX);
         _numShutdownDelay.Location = new Point(delayControlX, thisY);
         // Besides saving, this pushes the new delay to the running monitor. The setting is written
@@ -289,7 +292,7 @@ public partial class MainForm : Form
         _numShutdownGraceSeconds.Minimum = 5;
         _numShutdownGraceSeconds.Maximum = 600;
         _numShutdownGraceSeconds.DecimalPlaces = 0;
-        _numShutdownGraceSeconds.Value = (decimal)Math.Clamp(_settings.ShutdownGraceSeconds, 5, 600);
+        _numShutdownGraceSeconds.Value = (decimal)Math.Min(Math.Max(_settings.ShutdownGraceSeconds, 5), 600);
         _numShutdownGraceSeconds.Size = new Size(56, PageX);
         _numShutdownGraceSeconds.Location = new Point(graceControlX, thisY);
         _numShutdownGraceSeconds.ValueChanged += (_, _) => { _settings.ShutdownGraceSeconds = (int)_numShutdownGraceSeconds.Value; _settings.Save(); UpdateShutdownExampleText(); };
@@ -466,7 +469,7 @@ public partial class MainForm : Form
         control.Increment = decimals > 0 ? 0.1m : 1;
         // The value is clamped for the same reason as elsewhere: an out-of-range Value throws. It
         // is set before ValueChanged is attached, so no save happens at build time.
-        control.Value = Math.Clamp(initialValue, min, max);
+        control.Value = Math.Min(Math.Max(initialValue, min), max);
         control.Size = new Size(80, PageX);
         control.Location = new Point(x, y + 22);
         // The disabled state must match the checkbox from the start, not only after it is toggled.

@@ -389,7 +389,7 @@ public partial class MainForm : Form
             else
             {
                 // 解析不出欄位時,仍把裝置回傳的原始字串當成版本資訊顯示。
-                string deviceValue = string.Join(" ", raw.TrimStart('#').Split(' ', StringSplitOptions.RemoveEmptyEntries));
+                string deviceValue = string.Join(" ", raw.TrimStart('#').Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
                 if (!string.IsNullOrWhiteSpace(deviceValue))
                 {
                     _upsVersionText = deviceValue;
@@ -430,7 +430,7 @@ public partial class MainForm : Form
                 string raw = await SendCommandLockedAsync(transport, MegatecCommands.UpsRatingInformation());
                 // 重試期間連線可能已被替換/關閉,別把舊裝置的結果寫去新連線或已斷線的 UI。
                 if (_transport != transport) break;
-                var tokens = raw.Trim().TrimStart('#').Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var tokens = raw.Trim().TrimStart('#').Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 // All four fields must parse with invariant culture. A reply like "#220.0 004
                 // 24.00 50.0" is accepted. An all-zero voltage reply is retried every 10 s, about
                 // 6 to 7 attempts within the minute.
@@ -500,7 +500,7 @@ public partial class MainForm : Form
         double percent = v >= highZero
             ? highHigh + (v - highZero) / (knee - highZero) * (kneeHigh - highHigh)
             : lowHigh + (v - lowZero) / (highZero - lowZero) * (highHigh - lowHigh);
-        return Math.Clamp(percent, 0, 100);
+        return Math.Min(Math.Max(percent, 0), 100);
     }
 
     private async Task TriggerSelfTestAsync()

@@ -51,7 +51,7 @@ public partial class MainForm
             if (timeDifference < TimeSpan.Zero || timeDifference > TimeSpan.FromMinutes(1))
                 continue;
 
-            await TriggerScheduledShutdownAsync(task, now);
+            await TriggerScheduledPowerAsync(task, now);
         }
     }
 
@@ -535,8 +535,8 @@ public partial class MainForm
 
     private void SelectSidebarPage(string key)
     {
-        foreach (var (pageKey, page) in _topLevelPages)
-            page.Visible = pageKey == key;
+        foreach (var pair in _topLevelPages)
+            pair.Value.Visible = pair.Key == key;
         // History is reloaded every time its page is opened.
         if (key == "other-settings")
             LoadHistoryData();

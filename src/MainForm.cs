@@ -208,10 +208,10 @@ public partial class MainForm : Form
     private readonly FormsPlot _trendPlot;
     private Label _trendCurrentVal, _trendMaxVal, _trendMinVal, _trendTimeVal;
     /// <summary>
-    /// Key is the value stored in _selectedTrendKey. RowPanel and ValueLabel are that metric's row
+    /// Key is the value stored in _selectedTrendKey. Card and ValueLabel are that metric's card
     /// in the list and its live reading.
     /// </summary>
-    private readonly List<(string Key, string Icon, string Name, Color Color, Panel RowPanel, Label ValueLabel)> _trendMetrics;
+    private readonly List<(string Key, string Label, string Unit, Color Color, Panel Card, Label ValueLabel)> _trendMetrics;
     // Hover-tooltip overlay for the selected trend chart.
     private readonly Panel _trendHoverBox;
     private ScottPlot.Plottables.VerticalLine _trendHoverLine;

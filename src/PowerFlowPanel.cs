@@ -90,15 +90,15 @@ public class PowerFlowPanel : Panel
         // Fits the DPI- and zoom-scaled canvas into the client area and keeps its aspect ratio.
         // Example: at 144 DPI, zoom 1 and a 600×400 client, the canvas is 780×540 and fit =
         // min(0.77, 0.74) = 0.74, so s ≈ 1.11. A non-positive ZoomScale falls back to a fit of 1.
-        float fitScale = DesignCanvasWidth * (DeviceDpi / 96f) * ZoomScale > 0 && DesignCanvasHeight * (DeviceDpi / 96f) * ZoomScale > 0
+        float fitScale = DesignCanvasWidth * (g.DpiX / 96f) * ZoomScale > 0 && DesignCanvasHeight * (g.DpiX / 96f) * ZoomScale > 0
             ? Math.Min(
-                ClientSize.Width / (DesignCanvasWidth * (DeviceDpi / 96f) * ZoomScale),
-                ClientSize.Height / (DesignCanvasHeight * (DeviceDpi / 96f) * ZoomScale))
+                ClientSize.Width / (DesignCanvasWidth * (g.DpiX / 96f) * ZoomScale),
+                ClientSize.Height / (DesignCanvasHeight * (g.DpiX / 96f) * ZoomScale))
             : 1f;
         // A zero-size client gives a fit of 0. The floor keeps every drawn size positive.
         fitScale = Math.Max(fitScale, 0.01f);
 
-        float s = (DeviceDpi / 96f) * ZoomScale * fitScale;
+        float s = (g.DpiX / 96f) * ZoomScale * fitScale;
         // Font sizes leave out the DPI factor because Graphics already converts points at the
         // device DPI.
         float labelZoom = ZoomScale * fitScale;

@@ -78,8 +78,7 @@ internal static class Program
             // initializer.
             Loc.CurrentLanguage = AppSettings.Load().Language;
 
-            // The high DPI mode must be set before the first window is created.
-            Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
+            // The high DPI mode comes from App.config (DpiAwareness), read before the first window.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Picks a font that can render the Chinese sample text, so plot labels can show CJK
@@ -95,7 +94,7 @@ internal static class Program
         // find the mutex held, post the show message and exit.
         if (RestartRequested)
         {
-            Process.Start(Environment.ProcessPath ?? Application.ExecutablePath);
+            Process.Start(Application.ExecutablePath);
         }
     }
 
