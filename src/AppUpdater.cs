@@ -43,9 +43,10 @@ internal static class AppUpdater
             using var mgr = new UpdateManager(UpdateUrl);
             if (!mgr.IsInstalledApp) return; // 開發機上:完全不碰登錄
 
-            // HKCU Run key, so no elevation is needed; a null key means it could not be opened and
-            // the call does nothing.
-            using var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(AutoStartRegistryKeyPath, writable: true);
+            // HKCU Run key, so no elevation is needed; created when missing (a fresh profile or
+            // Mono's registry may lack it). A null key means it could not be opened and the call
+            // does nothing.
+            using var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(AutoStartRegistryKeyPath);
             if (key == null) return;
 
             if (enabled)

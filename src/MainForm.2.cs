@@ -331,8 +331,10 @@ public partial class MainForm : Form
 
     private void MinimizeToTray()
     {
-        Hide();
+        // ShowInTaskbar first: under Mono, changing it recreates the window handle, and a hidden
+        // window whose handle is recreated comes back on screen.
         ShowInTaskbar = false;
+        Hide();
         // The balloon hint is shown at most once per run.
         if (!_hasShownTrayHint)
         {

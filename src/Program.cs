@@ -78,7 +78,7 @@ internal static class Program
             // initializer.
             Loc.CurrentLanguage = AppSettings.Load().Language;
 
-            // The high DPI mode comes from App.config (DpiAwareness), read before the first window.
+            // The high DPI mode comes from app.manifest (dpiAwareness), read before the first window.
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
             // Picks a font that can render the Chinese sample text, so plot labels can show CJK

@@ -66,7 +66,8 @@ public class SegmentedTabControl : Control
         float segWidth = track.Width / _tabs.Length;
         using var font = new Font("Segoe UI", 10f * _zoomScale);
         using var boldFont = new Font("Segoe UI", 10f * _zoomScale, FontStyle.Bold);
-        using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+        // 放不下的標籤(如西班牙文)折成兩行,不截斷。
+        using var format = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
         for (int i = 0; i < _tabs.Length; i++)
         {
             var seg = new RectangleF(track.X + i * segWidth, track.Y, segWidth, track.Height);

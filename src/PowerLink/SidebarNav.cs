@@ -76,7 +76,8 @@ public class SidebarNav : Control
         float s = g.DpiX / 96f * _zoomScale;
         using var font = new Font("Segoe UI", 10.5f * _zoomScale);
         using var boldFont = new Font("Segoe UI", 10.5f * _zoomScale, FontStyle.Bold);
-        using var format = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap };
+        // 長標籤(如西班牙文)在列內折成兩行,不截斷。
+        using var format = new StringFormat { LineAlignment = StringAlignment.Center, Trimming = StringTrimming.EllipsisCharacter };
         for (int i = 0; i < _items.Count; i++)
         {
             var (key, text, image) = _items[i];

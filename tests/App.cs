@@ -1,0 +1,206 @@
+using System.Diagnostics;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+
+namespace UpsMonitor.Tests;
+
+[CollectionDefinition("app")]
+public class AppCollection : ICollectionFixture<App> { }
+
+/// <summary>
+/// The program as `--mock` runs it: the real MainForm on its own STA thread (Application.Run under
+/// the Xvfb display of run.sh), talking over the named pipe to the UPS simulator, a child process
+/// whose stdin takes state lines and whose stdout logs every command it receives.
+/// </summary>
+public sealed class App : IDisposable
+{
+    public const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
+    public static readonly string Root = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(App).Assembly.Location)!, "../../../.."));
+    public static readonly string StubDir = Environment.GetEnvironmentVariable("UPSMONITOR_STUB_DIR") ?? Path.GetTempPath();
+    public static string ConfigDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ELNENORPowerLink");
+
+    public MainForm Form = null!;
+    /// <summary>Every other window that opened over the form: "type | title | texts".</summary>
+    public readonly List<string> Dialogs = new();
+    /// <summary>How the watcher answers a dialog; null leaves it open. Message boxes get OK.</summary>
+    public Func<Form, DialogResult?> Answer = DefaultAnswer;
+    public readonly List<Exception> UiErrors = new();
+    private readonly StringBuilder _simLog = new();
+    private Process _sim = null!;
+
+    public static DialogResult? DefaultAnswer(Form f) => f.GetType().Name == "MessageBoxForm" ? DialogResult.OK : null;
+
+    public App()
+    {
+        StartSimulator();
+        // As Program.Main does before the first form.
+        Loc.CurrentLanguage = AppSettings.Load().Language;
+        typeof(Program).GetProperty(nameof(Program.UseMockDevice))!.SetValue(null, true);
+        var shown = new ManualResetEventSlim();
+        var ui = new Thread(() =>
+        {
+            Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
+            Application.ThreadException += (_, e) => { lock (UiErrors) UiErrors.Add(e.Exception); };
+            Form = new MainForm();
+            Form.Shown += (_, _) => shown.Set();
+            Application.Run(Form);
+        }) { IsBackground = true };
+        ui.SetApartmentState(ApartmentState.STA);
+        ui.Start();
+        Assert.True(shown.Wait(60000), "the main window was not shown");
+        new Thread(WatchDialogs) { IsBackground = true }.Start();
+    }
+
+    public void Dispose()
+    {
+        try { Call("ExitApplication"); } catch { }
+        StopSimulator();
+    }
+
+    // ---- simulator ----
+    public void StartSimulator()
+    {
+        var exe = Path.Combine(Root, "stubs/UpsSimulator/bin/Debug/net48/UpsSimulator.exe");
+        _sim = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"")
+        { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        _sim.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_simLog) _simLog.AppendLine(e.Data); };
+        _sim.BeginOutputReadLine();
+        Until(() => SimLog.Contains("named pipe"), 20, "the simulator to start");
+    }
+
+    public void StopSimulator()
+    {
+        try { _sim.Kill(); _sim.WaitForExit(5000); } catch { }
+    }
+
+    public string SimLog { get { lock (_simLog) return _simLog.ToString(); } }
+
+    public void Sim(string line)
+    {
+        _sim.StandardInput.WriteLine(line);
+        _sim.StandardInput.Flush();
+    }
+
+    /// <summary>How often the simulator received exactly this command after the log position mark.</summary>
+    public int SimGot(string command, int mark = 0) =>
+        Regex.Matches(SimLog.Substring(mark), $"<- {Regex.Escape(command)}(  |\\r?$)", RegexOptions.Multiline).Count;
+
+    // ---- the form ----
+    public object? UI(Func<object?> f)
+    {
+        if (!Form.InvokeRequired) return f();
+        try { return Form.Invoke(f); }
+        catch (TargetInvocationException e) { throw e.InnerException!; }
+    }
+
+    public void UI(Action a) => UI(() => { a(); return null; });
+
+    public static FieldInfo Field(string name) => typeof(MainForm).GetField(name, Any) ?? throw new MissingFieldException(name);
+    public T Get<T>(string field) => (T)UI(() => Field(field).GetValue(Form))!;
+    public void Set(string field, object? value) => UI(() => Field(field).SetValue(Form, value));
+
+    public object? Call(string method, params object?[] args) => UI(() =>
+    {
+        var m = typeof(MainForm).GetMethods(Any).Single(x => x.Name == method && x.GetParameters().Length == args.Length);
+        try { return m.Invoke(Form, args); }
+        catch (TargetInvocationException e) { throw e.InnerException!; }
+    });
+
+    /// <summary>Starts an async method of the form on its thread and waits for it.</summary>
+    public void Run(string method, params object?[] args) => Wait((Task)Call(method, args)!, 60, method);
+
+    public static void Wait(Task task, int seconds, string what)
+    {
+        Assert.True(task.Wait(TimeSpan.FromSeconds(seconds)), what + " did not finish");
+    }
+
+    /// <summary>Waits until the condition, read on the form's thread, holds.</summary>
+    public void Until(Func<bool> condition, int seconds, string what)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!(Form == null ? condition() : (bool)UI(() => condition())!))
+        {
+            if (DateTime.Now > end) Assert.Fail("timed out waiting for " + what);
+            Thread.Sleep(100);
+        }
+    }
+
+    public bool Connected => Get<bool>("_connected") && Get<System.Windows.Forms.Timer>("_pollTimer").Enabled;
+    public DataLogger Log => Get<DataLogger>("_dataLogger");
+    public List<EventRecord> EventsSince(DateTime from) => Log.QueryEvents(from, DateTime.Now.AddMinutes(5), 10000);
+    public string Text(string control) => Get<Control>(control).Text;
+    public int DialogCount { get { lock (Dialogs) return Dialogs.Count; } }
+    public string[] DialogsSince(int mark) { lock (Dialogs) return Dialogs.Skip(mark).ToArray(); }
+
+    /// <summary>
+    /// The start of each form test: simulator back to its defaults, dialogs answered as usual,
+    /// connected (the Connect button when auto-reconnect is not at work), and the brand check
+    /// (job 17, which refuses the simulator a minute after connecting) disarmed.
+    /// </summary>
+    public void Fresh()
+    {
+        foreach (var line in new[] { "utility on", "load 25", "battery 27", "temp 30", "fault off" }) Sim(line);
+        Answer = DefaultAnswer;
+        Until(() => Get<bool>("_connected") || Get<Button>("_btnConnect").Enabled, 30, "the connect attempt to end");
+        if (!Get<bool>("_connected")) Run("ToggleConnectionAsync", true);
+        Until(() => Connected, 30, "the connection");
+        Set("_brandLockGraceUntil", null);
+        Until(() => Get<UpsStatus>("_previousStatus") is { UtilityFailImmediate: false, BatteryLow: false, UpsFailed: false } s
+            && s.OutputCurrentPercent == 25 && s.OutputVoltage > 5, 20, "a normal status");
+    }
+
+    /// <summary>Stops the poll timer and waits out a running poll, so a test can drive the rules alone.</summary>
+    public void Quiet()
+    {
+        UI(() => Get<System.Windows.Forms.Timer>("_pollTimer").Stop());
+        Until(() => !Get<bool>("_pollInFlight"), 10, "the running poll");
+    }
+
+    /// <summary>Sends an action command through the form's own serialized command path.</summary>
+    public void Command(string command)
+    {
+        var send = (Task)Call("SendCommandLockedAsync", Get<IUpsTransport>("_transport"), command, 0, (TimeSpan?)TimeSpan.FromMilliseconds(300))!;
+        try { send.Wait(10000); }
+        catch (AggregateException e) when (e.InnerException is TimeoutException) { }
+    }
+
+    public Color Dot(string field) => (Color)UI(() =>
+    {
+        var dot = Field(field).GetValue(Form)!;
+        return dot.GetType().GetProperty("DotColor")!.GetValue(dot);
+    })!;
+
+    public static Color Colour(string name) => (Color)Field(name).GetValue(null)!;
+
+    public void Resume() => UI(() => Get<System.Windows.Forms.Timer>("_pollTimer").Start());
+
+    private void WatchDialogs()
+    {
+        var seen = new HashSet<Form>();
+        while (!Form.IsDisposed)
+        {
+            Thread.Sleep(100);
+            try
+            {
+                UI(() =>
+                {
+                    foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (f == Form || !f.Visible) continue;
+                        if (seen.Add(f)) lock (Dialogs) Dialogs.Add(f.GetType().Name + " | " + Describe(f));
+                        if (Answer(f) is { } result) f.DialogResult = result;
+                    }
+                });
+            }
+            catch { }
+        }
+    }
+
+    private static string Describe(Control c) =>
+        string.Join(" | ", new[] { c.Text }
+            .Concat(c.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
+                .Where(f => f.FieldType == typeof(string)).Select(f => f.GetValue(c) as string))
+            .Concat(c.Controls.Cast<Control>().Select(Describe))
+            .Where(s => !string.IsNullOrEmpty(s)));
+}
