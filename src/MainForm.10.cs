@@ -443,9 +443,10 @@ public partial class MainForm : Form
         // Button label follows power state, so the device being turned
         // off/on externally is reflected too.
         var poweredOff = IsUpsPoweredOff(status);
-        // Cleared once the unit reports power again, so a later power-off not started by this app
-        // shows the check-the-cable subtitle instead.
-        if (!poweredOff)
+        // Cleared once the unit reports power again after being off (it keeps its output through
+        // the command's delay first), so a later power-off not started by this app shows the
+        // check-the-cable subtitle instead.
+        if (!poweredOff && (_previousStatus is null || IsUpsPoweredOff(_previousStatus)))
             _shutdownWasSoftwareInitiated = false;
 
         // Resolve a pending power toggle once the report reflects it, same

@@ -98,7 +98,7 @@ public partial class MainForm : Form
         _historyLblRange = new Label();
         _historyCmbRange = new ComboBox();
         _historyBtnRefresh = new Button();
-        _historyLegendPanel = new Panel { Location = new Point(PageX, 0), Size = new Size(PageContentWidth - PageX * 2, 56) };
+        _historyLegendPanel = new Panel { Location = new Point(PageX, 0), Size = new Size(PageContentWidth - PageX * 2, 56), AutoSize = true };
         _historyFormsPlot = new() { Location = new Point(PageX, 60), Size = new Size(PageContentWidth - PageX * 2, 500) };
         _historyHoverBox = new DoubleBufferedPanel { Visible = false, BackColor = Color.Transparent };
         _historyCalendar = new HistoryCalendarControl();

@@ -129,15 +129,17 @@ public partial class MainForm : Form
     private void UpdateHeroSubtitleSize()
     {
         const int subtitleWidth = 318;
+        // Once the constructor has shrunk the window, the label's font is already zoomed: the text
+        // is measured at the zoomed width and only the DPI scale is still applied to its height.
+        float zoom = _postConstructionUiScale == 1f ? 1f : _postConstructionUiScale / _dpiScale;
         int subtitleHeight = MeasureWrappedHeight(
             _lblHeroSubtitle.Text,
             _lblHeroSubtitle.Font,
-            subtitleWidth);
-        // The width and height are measured unscaled and then multiplied by the UI scale. At scale
-        // 1.25 the width 318 becomes 398, because Math.Round sends 397.5 to the even value.
+            (int)Math.Round(subtitleWidth * zoom));
+        // At scale 1.25 the width 318 becomes 398, because Math.Round sends 397.5 to the even value.
         _lblHeroSubtitle.Size = new Size(
             (int)Math.Round(subtitleWidth * _postConstructionUiScale),
-            (int)Math.Round(subtitleHeight * _postConstructionUiScale));
+            (int)Math.Round(subtitleHeight * _postConstructionUiScale / zoom));
     }
 
     private void BuildFlags()

@@ -150,7 +150,8 @@ public partial class MainForm : Form
         const int timeColumnHeaderPadding = 20;
         const int categoryColumnHeaderPadding = 40;
         const int contentColumnMinWidth = 150;
-        Font headerFont = _historyLvEvents.Font;
+        // The list is not on the form yet; it draws with the form's font, which it inherits.
+        Font headerFont = Font;
         string tTime = Loc.T("時間");
         string tCategory = Loc.T("分類");
         string tContent = Loc.T("內容");
@@ -264,11 +265,11 @@ public partial class MainForm : Form
         int chartWidth = Math.Max(200, pageWidth - leftListWidth - panelGap);
 
         // 左邊 time + Content list
-        Font headerFont = _historyLvSelfTest.Font;
+        Font headerFont = Font;
         const int selfTestTimeColumnHeaderPadding = 20;
         string tTime = Loc.T("時間");
         string tContent = Loc.T("內容");
-        int timeColumnWidth = Math.Max(120, TextRenderer.MeasureText("2026-07-30", headerFont).Width + selfTestTimeColumnHeaderPadding);
+        int timeColumnWidth = Math.Max(120, TextRenderer.MeasureText("2026-07-30 12:34:56", headerFont).Width + selfTestTimeColumnHeaderPadding);
         int contentColumnWidth = Math.Max(100, leftListWidth - timeColumnWidth - PageX);
         _historyLvSelfTest.Columns.Add(tTime, timeColumnWidth);
         _historyLvSelfTest.Columns.Add(tContent, contentColumnWidth);

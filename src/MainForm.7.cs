@@ -262,6 +262,10 @@ public partial class MainForm : Form
     {
         int y = PageX;
         int contentWidth = 879;
+        // The page is not on the form yet, so without this the PreferredSize widths below would be
+        // measured in the default font, narrower than the form font the controls are drawn in. The
+        // time labels are measured before they are on the page, so they use TextRenderer instead.
+        _pageSchedule.Font = Font;
 
         var h = CreateSectionHeader(Loc.T("排程"));
         h.Location = new Point(PageX, y);
@@ -357,7 +361,7 @@ public partial class MainForm : Form
         y += 40;
 
         var lblShutdown = new Label { Text = Loc.T("關機時間:"), AutoSize = true, Location = new Point(PageX, y + 4) };
-        int shutdownControlX = PageX + lblShutdown.PreferredSize.Width + 12;
+        int shutdownControlX = PageX + TextRenderer.MeasureText(lblShutdown.Text, Font).Width + 12;
         _dtpScheduleShutdown.Location = new Point(shutdownControlX, y);
         _dtpScheduleShutdown.Size = new Size(100, PageX);
         // The defaults show an overnight schedule: shutdown at 18:00 and restore at 08:00. A
@@ -366,7 +370,7 @@ public partial class MainForm : Form
 
         int restoreLabelX = shutdownControlX + _dtpScheduleShutdown.Width + PageX;
         var lblRestore = new Label { Text = Loc.T("恢復時間:"), AutoSize = true, Location = new Point(restoreLabelX, y + 4) };
-        int restoreControlX = restoreLabelX + lblRestore.PreferredSize.Width + 12;
+        int restoreControlX = restoreLabelX + TextRenderer.MeasureText(lblRestore.Text, Font).Width + 12;
         _dtpScheduleRestore.Location = new Point(restoreControlX, y);
         _dtpScheduleRestore.Size = new Size(100, PageX);
         _dtpScheduleRestore.Value = DateTime.Today.AddHours(8);
@@ -379,7 +383,7 @@ public partial class MainForm : Form
 
         // 第二種排程:自我測試
         var lblSelfTest = new Label { Text = Loc.T("測試時間:"), AutoSize = true, Location = new Point(PageX, y + 4) };
-        int selfTestTimeX = PageX + lblSelfTest.PreferredSize.Width + 12;
+        int selfTestTimeX = PageX + TextRenderer.MeasureText(lblSelfTest.Text, Font).Width + 12;
         _dtpSelfTestTime.Location = new Point(selfTestTimeX, y);
         _dtpSelfTestTime.Size = new Size(100, PageX);
         _dtpSelfTestTime.Value = DateTime.Today.AddHours(9);

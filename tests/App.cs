@@ -10,8 +10,8 @@ public class AppCollection : ICollectionFixture<App> { }
 
 /// <summary>
 /// The program as `--mock` runs it: the real MainForm on its own STA thread (Application.Run under
-/// the Xvfb display of run.sh), talking over the named pipe to the UPS simulator, a child process
-/// whose stdin takes state lines and whose stdout logs every command it receives.
+/// the Xvfb display of run.sh), over the named pipe to the UPS simulator, a child process whose
+/// stdin takes state lines and whose stdout logs every command it receives.
 /// </summary>
 public sealed class App : IDisposable
 {
@@ -21,11 +21,11 @@ public sealed class App : IDisposable
     public static string ConfigDir => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "ELNENORPowerLink");
 
     public MainForm Form = null!;
-    /// <summary>Every other window that opened over the form: "type | title | texts".</summary>
+    // Every other window that opened over the form: "type | title | texts".
     public readonly List<string> Dialogs = new();
-    /// <summary>How the watcher answers a dialog; null leaves it open. Message boxes get OK.</summary>
+    // How the watcher answers a dialog; null leaves it open. Message boxes get OK.
     public Func<Form, DialogResult?> Answer = DefaultAnswer;
-    public readonly List<Exception> UiErrors = new();
+    private readonly List<Exception> _uiErrors = new();
     private readonly StringBuilder _simLog = new();
     private Process _sim = null!;
 
@@ -34,14 +34,13 @@ public sealed class App : IDisposable
     public App()
     {
         StartSimulator();
-        // As Program.Main does before the first form.
-        Loc.CurrentLanguage = AppSettings.Load().Language;
+        Loc.CurrentLanguage = AppSettings.Load().Language; // as Program.Main does
         typeof(Program).GetProperty(nameof(Program.UseMockDevice))!.SetValue(null, true);
         var shown = new ManualResetEventSlim();
         var ui = new Thread(() =>
         {
             Application.SetUnhandledExceptionMode(UnhandledExceptionMode.CatchException);
-            Application.ThreadException += (_, e) => { lock (UiErrors) UiErrors.Add(e.Exception); };
+            Application.ThreadException += (_, e) => { lock (_uiErrors) _uiErrors.Add(e.Exception); };
             Form = new MainForm();
             Form.Shown += (_, _) => shown.Set();
             Application.Run(Form);
@@ -58,12 +57,22 @@ public sealed class App : IDisposable
         StopSimulator();
     }
 
+    // Fails the test when an exception escaped to the form's message loop (each form test's Dispose).
+    public void AssertNoUiErrors()
+    {
+        lock (_uiErrors)
+        {
+            var errors = _uiErrors.ToArray();
+            _uiErrors.Clear();
+            Assert.Empty(errors);
+        }
+    }
+
     // ---- simulator ----
     public void StartSimulator()
     {
         var exe = Path.Combine(Root, "stubs/UpsSimulator/bin/Debug/net48/UpsSimulator.exe");
-        _sim = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"")
-        { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true })!;
+        _sim = Process.Start(new ProcessStartInfo("mono", $"\"{exe}\"") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true })!;
         _sim.OutputDataReceived += (_, e) => { if (e.Data != null) lock (_simLog) _simLog.AppendLine(e.Data); };
         _sim.BeginOutputReadLine();
         Until(() => SimLog.Contains("named pipe"), 20, "the simulator to start");
@@ -82,11 +91,11 @@ public sealed class App : IDisposable
         _sim.StandardInput.Flush();
     }
 
-    /// <summary>How often the simulator received exactly this command after the log position mark.</summary>
-    public int SimGot(string command, int mark = 0) =>
+    // How often the simulator received exactly this command after the log position mark.
+    public int SimGot(string command, int mark) =>
         Regex.Matches(SimLog.Substring(mark), $"<- {Regex.Escape(command)}(  |\\r?$)", RegexOptions.Multiline).Count;
 
-    // ---- the form ----
+    // ---- the form, on its own thread ----
     public object? UI(Func<object?> f)
     {
         if (!Form.InvokeRequired) return f();
@@ -99,6 +108,7 @@ public sealed class App : IDisposable
     public static FieldInfo Field(string name) => typeof(MainForm).GetField(name, Any) ?? throw new MissingFieldException(name);
     public T Get<T>(string field) => (T)UI(() => Field(field).GetValue(Form))!;
     public void Set(string field, object? value) => UI(() => Field(field).SetValue(Form, value));
+    public string Text(string control) => Get<Control>(control).Text;
 
     public object? Call(string method, params object?[] args) => UI(() =>
     {
@@ -107,15 +117,11 @@ public sealed class App : IDisposable
         catch (TargetInvocationException e) { throw e.InnerException!; }
     });
 
-    /// <summary>Starts an async method of the form on its thread and waits for it.</summary>
-    public void Run(string method, params object?[] args) => Wait((Task)Call(method, args)!, 60, method);
+    // Starts an async method of the form on its thread and waits for it.
+    public void Run(string method, params object?[] args) =>
+        Assert.True(((Task)Call(method, args)!).Wait(TimeSpan.FromSeconds(60)), method + " did not finish");
 
-    public static void Wait(Task task, int seconds, string what)
-    {
-        Assert.True(task.Wait(TimeSpan.FromSeconds(seconds)), what + " did not finish");
-    }
-
-    /// <summary>Waits until the condition, read on the form's thread, holds.</summary>
+    // Waits until the condition, read on the form's thread, holds.
     public void Until(Func<bool> condition, int seconds, string what)
     {
         var end = DateTime.Now.AddSeconds(seconds);
@@ -129,14 +135,21 @@ public sealed class App : IDisposable
     public bool Connected => Get<bool>("_connected") && Get<System.Windows.Forms.Timer>("_pollTimer").Enabled;
     public DataLogger Log => Get<DataLogger>("_dataLogger");
     public List<EventRecord> EventsSince(DateTime from) => Log.QueryEvents(from, DateTime.Now.AddMinutes(5), 10000);
-    public string Text(string control) => Get<Control>(control).Text;
     public int DialogCount { get { lock (Dialogs) return Dialogs.Count; } }
     public string[] DialogsSince(int mark) { lock (Dialogs) return Dialogs.Skip(mark).ToArray(); }
+    public static string[] ShutdownLog => File.Exists(Path.Combine(StubDir, "shutdown.log")) ? File.ReadAllLines(Path.Combine(StubDir, "shutdown.log")) : new string[0];
+    public static Color Colour(string name) => (Color)Field(name).GetValue(null)!;
+
+    public Color Dot(string field) => (Color)UI(() =>
+    {
+        var dot = Field(field).GetValue(Form)!;
+        return dot.GetType().GetProperty("DotColor")!.GetValue(dot);
+    })!;
 
     /// <summary>
     /// The start of each form test: simulator back to its defaults, dialogs answered as usual,
-    /// connected (the Connect button when auto-reconnect is not at work), and the brand check
-    /// (job 17, which refuses the simulator a minute after connecting) disarmed.
+    /// connected (the Connect button when auto-reconnect is not at work), the output on, and the
+    /// brand check (job 17: it refuses the simulator a minute after connecting) disarmed.
     /// </summary>
     public void Fresh()
     {
@@ -146,18 +159,13 @@ public sealed class App : IDisposable
         if (!Get<bool>("_connected")) Run("ToggleConnectionAsync", true);
         Until(() => Connected, 30, "the connection");
         Set("_brandLockGraceUntil", null);
+        Until(() => Get<UpsStatus>("_previousStatus") != null, 10, "a status");
+        if (Get<UpsStatus>("_previousStatus").OutputVoltage < 5) Command("C"); // an earlier test left the output off
         Until(() => Get<UpsStatus>("_previousStatus") is { UtilityFailImmediate: false, BatteryLow: false, UpsFailed: false } s
-            && s.OutputCurrentPercent == 25 && s.OutputVoltage > 5, 20, "a normal status");
+            && s.OutputCurrentPercent == 25 && s.OutputVoltage > 5, 10, "a normal status");
     }
 
-    /// <summary>Stops the poll timer and waits out a running poll, so a test can drive the rules alone.</summary>
-    public void Quiet()
-    {
-        UI(() => Get<System.Windows.Forms.Timer>("_pollTimer").Stop());
-        Until(() => !Get<bool>("_pollInFlight"), 10, "the running poll");
-    }
-
-    /// <summary>Sends an action command through the form's own serialized command path.</summary>
+    // Sends an action command through the form's own serialized command path.
     public void Command(string command)
     {
         var send = (Task)Call("SendCommandLockedAsync", Get<IUpsTransport>("_transport"), command, 0, (TimeSpan?)TimeSpan.FromMilliseconds(300))!;
@@ -165,13 +173,12 @@ public sealed class App : IDisposable
         catch (AggregateException e) when (e.InnerException is TimeoutException) { }
     }
 
-    public Color Dot(string field) => (Color)UI(() =>
+    // Stops the poll timer and waits out a running poll, so a test can drive the rules alone.
+    public void Quiet()
     {
-        var dot = Field(field).GetValue(Form)!;
-        return dot.GetType().GetProperty("DotColor")!.GetValue(dot);
-    })!;
-
-    public static Color Colour(string name) => (Color)Field(name).GetValue(null)!;
+        UI(() => Get<System.Windows.Forms.Timer>("_pollTimer").Stop());
+        Until(() => !Get<bool>("_pollInFlight"), 10, "the running poll");
+    }
 
     public void Resume() => UI(() => Get<System.Windows.Forms.Timer>("_pollTimer").Start());
 
@@ -185,15 +192,14 @@ public sealed class App : IDisposable
             {
                 UI(() =>
                 {
-                    foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                    foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f != Form && f.Visible).ToList())
                     {
-                        if (f == Form || !f.Visible) continue;
                         if (seen.Add(f)) lock (Dialogs) Dialogs.Add(f.GetType().Name + " | " + Describe(f));
                         if (Answer(f) is { } result) f.DialogResult = result;
                     }
                 });
             }
-            catch { }
+            catch { } // the form is closing
         }
     }
 

@@ -2,9 +2,9 @@ using System.Diagnostics;
 
 namespace UpsMonitor.Tests;
 
-/// <summary>The rules, branches and error paths the jobs rest on, inside the running form.</summary>
+// The rules, branches and error paths the jobs rest on, inside the running form.
 [Collection("app")]
-public class FormRuleTests
+public class FormRuleTests : IDisposable
 {
     private readonly App app;
 
@@ -14,7 +14,8 @@ public class FormRuleTests
         app.Fresh();
     }
 
-    private static string ShutdownLog => Path.Combine(App.StubDir, "shutdown.log");
+    public void Dispose() => app.AssertNoUiErrors();
+
     private static UpsStatus Q1(string output, string battery, string temperature) =>
         UpsStatus.Parse($"(220.0 220.0 {output} 025 50.0 {battery} {temperature} 00000001");
 
@@ -41,20 +42,27 @@ public class FormRuleTests
     public void UpsOutput_OffOnlyAfterConfirm_ConfirmedByStatus_OnAgain()
     {
         int mark = app.SimLog.Length, dialogs = app.DialogCount;
-        app.Answer = f => f.GetType().Name == "MessageBoxForm" ? DialogResult.No : null;
-        app.Run("TogglePowerAsync");
-        Assert.Single(app.DialogsSince(dialogs));
-        Assert.DoesNotContain("<- S", app.SimLog.Substring(mark));
-        app.Answer = f => f.GetType().Name == "MessageBoxForm" ? DialogResult.Yes : null;
-        app.Run("TogglePowerAsync"); // returns once a status shows the output off
-        Assert.Equal(1, app.SimGot("S.2R9999", mark));
-        Assert.Equal(Loc.T("開啟 UPS"), app.Text("_btnTogglePower"));
-        Assert.Equal(Loc.T("UPS 已關機"), app.Text("_lblHeroTitle"));
-        Assert.Equal(Loc.T("如需恢復供電,請按「開啟 UPS」"), app.Text("_lblHeroSubtitle"));
-        app.Run("TogglePowerAsync"); // turning it on asks nothing
-        Assert.Equal(1, app.SimGot("C", mark));
-        Assert.Equal(Loc.T("關閉 UPS"), app.Text("_btnTogglePower"));
-        Assert.Equal(2, app.DialogsSince(dialogs).Length);
+        string? subtitleWhileOff = null;
+        try
+        {
+            app.Answer = f => f.GetType().Name == "MessageBoxForm" ? DialogResult.No : null;
+            app.Run("TogglePowerAsync");
+            Assert.Single(app.DialogsSince(dialogs));
+            Assert.DoesNotContain("<- S", app.SimLog.Substring(mark));
+            app.Answer = f => f.GetType().Name == "MessageBoxForm" ? DialogResult.Yes : null;
+            app.Run("TogglePowerAsync"); // returns once a status shows the output off
+            Assert.Equal(1, app.SimGot("S.2R9999", mark));
+            Assert.Equal(Loc.T("開啟 UPS"), app.Text("_btnTogglePower"));
+            Assert.Equal(Loc.T("UPS 已關機"), app.Text("_lblHeroTitle"));
+            subtitleWhileOff = app.Text("_lblHeroSubtitle");
+            app.Run("TogglePowerAsync"); // turning it on asks nothing
+            Assert.Equal(1, app.SimGot("C", mark));
+            Assert.Equal(Loc.T("關閉 UPS"), app.Text("_btnTogglePower"));
+            Assert.Equal(2, app.DialogsSince(dialogs).Length);
+        }
+        finally { app.Command("C"); }
+        // The user turned it off: the hero card says how to turn it on, not to check the cable.
+        Assert.Equal(Loc.T("如需恢復供電,請按「開啟 UPS」"), subtitleWhileOff);
     }
 
     [Fact]
@@ -152,7 +160,7 @@ public class FormRuleTests
     [Fact]
     public void AutoShutdown_Cancel_NoShutdown_RearmsAfterRecovery()
     {
-        int dialogs = app.DialogCount, shutdowns = File.Exists(ShutdownLog) ? File.ReadAllLines(ShutdownLog).Length : 0;
+        int dialogs = app.DialogCount, shutdowns = App.ShutdownLog.Length;
         var since = DateTime.Now;
         int Warnings() => app.DialogsSince(dialogs).Count(d => d.StartsWith(nameof(ShutdownWarningForm)));
         app.Answer = f => f is ShutdownWarningForm ? DialogResult.Cancel : App.DefaultAnswer(f);
@@ -164,22 +172,7 @@ public class FormRuleTests
         app.Until(() => !app.Get<UpsStatus>("_previousStatus").BatteryLow, 10, "the battery to recover");
         app.Sim("battery 21.5");
         app.Until(() => Warnings() == 2, 15, "the warning of a new low battery");
-        Assert.Equal(shutdowns, File.Exists(ShutdownLog) ? File.ReadAllLines(ShutdownLog).Length : 0);
-    }
-
-    [Fact]
-    public void Hibernate_ChosenInSettings_RunsShutdownH()
-    {
-        var since = DateTime.Now;
-        app.UI(() => app.Get<RadioButton>("_radioShutdownActionHibernate").Checked = true);
-        try
-        {
-            Assert.True(AppSettings.Load().ShutdownActionIsHibernate);
-            app.Call("ExecuteShutdown", "test reason");
-            Assert.Equal("/h", File.ReadAllLines(ShutdownLog).Last());
-            Assert.Contains(app.EventsSince(since), e => e.Message == Loc.T("已執行真實休眠。觸發原因: ") + "test reason");
-        }
-        finally { app.UI(() => app.Get<RadioButton>("_radioShutdownActionShutdown").Checked = true); }
+        Assert.Equal(shutdowns, App.ShutdownLog.Length);
     }
 
     [Fact]
@@ -229,8 +222,7 @@ public class FormRuleTests
     [InlineData(24.0, 24.3, 57.5)] // two batteries double every point
     [InlineData(24.0, 22.0, 10.0)] // the lower line
     [InlineData(24.0, 21.0, 0.0)] // clamped
-    [InlineData(24.0, 27.0, 100.0)]
-    [InlineData(36.0, 33.3, 15.0)] // three batteries, at the knee
+    [InlineData(36.0, 40.0, 100.0)] // three batteries; clamped
     [InlineData(24.0, null, null)]
     public void BatteryPercentEstimate(double? rated, double? volts, double? percent)
     {

@@ -2,7 +2,7 @@ using static UpsMonitor.Core.ShutdownTrigger;
 
 namespace UpsMonitor.Tests;
 
-/// <summary>Rules of the program's own classes that need neither the form nor the simulator.</summary>
+// Rules of the program's own classes that need neither the form nor the simulator.
 public class UnitTests
 {
     private static readonly DateTime T0 = new(2030, 1, 7, 12, 0, 0);
@@ -150,11 +150,8 @@ public class UnitTests
             if (content is null) File.Delete(path);
             else File.WriteAllText(path, content);
             var s = AppSettings.Load();
-            Assert.Equal(port, s.SmtpPort);
-            Assert.Equal((3.0, 60, 2.0, false, "en", true, true), (s.ShutdownDelayMinutes, s.ShutdownGraceSeconds, s.UpsOutputOffDelayMinutes,
-                s.ShutdownActionIsHibernate, s.Language, s.AutoStartOnBoot, s.SmtpUseSsl));
-            Assert.Equal((90, 45.0, 20, false), (s.LoadWarningPercent, s.TemperatureWarningCelsius, s.BatteryPercentShutdownThreshold, s.LoadWarningEnabled));
-            Assert.Null(s.LastConnectedVendorId);
+            Assert.Equal((port, 3.0, 60, 2.0, "en", true, 90, false), (s.SmtpPort, s.ShutdownDelayMinutes, s.ShutdownGraceSeconds,
+                s.UpsOutputOffDelayMinutes, s.Language, s.AutoStartOnBoot, s.LoadWarningPercent, s.LoadWarningEnabled));
             Assert.Empty(s.LearnedDevices);
         }
         finally

@@ -204,8 +204,9 @@ public class HistoryCalendarControl : Panel
         base.OnMouseClick(e);
         if (e.Button != MouseButtons.Left) return;
         Rectangle r = HitTest(e.Location, out int day);
-        if (r == PrevButtonRect) SetView(DisplayedMonth.AddMonths(-1), SelectedDate);
-        else if (r == NextButtonRect) SetView(DisplayedMonth.AddMonths(1), SelectedDate);
+        // 換月份時選取日跟著移一個月,日期清單才對得上顯示中的月份
+        if (r == PrevButtonRect) SetView(DisplayedMonth.AddMonths(-1), SelectedDate?.AddMonths(-1));
+        else if (r == NextButtonRect) SetView(DisplayedMonth.AddMonths(1), SelectedDate?.AddMonths(1));
         else if (r == TodayButtonRect) SetView(new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), DateTime.Today);
         else if (day > 0)
         {
