@@ -8,6 +8,21 @@ namespace UpsMonitor.Tests;
 [CollectionDefinition("app")]
 public class AppCollection : ICollectionFixture<App> { }
 
+// A test on the running form (its class also needs [Collection("app")]): it starts from App.Fresh and
+// fails when an exception reached the form's message loop.
+public abstract class FormTest : IDisposable
+{
+    protected readonly App app;
+
+    protected FormTest(App app)
+    {
+        this.app = app;
+        app.Fresh();
+    }
+
+    public void Dispose() => app.AssertNoUiErrors();
+}
+
 /// <summary>
 /// The program as `--mock` runs it: the real MainForm on its own STA thread (Application.Run under
 /// the Xvfb display of run.sh), over the named pipe to the UPS simulator, a child process whose
@@ -33,6 +48,10 @@ public sealed class App : IDisposable
 
     public App()
     {
+        // The program runs `shutdown` on power loss: only ever the stand-in (tests/run.sh puts stubs/bin first).
+        var shutdown = Environment.GetEnvironmentVariable("PATH")!.Split(':').Select(d => Path.Combine(d, "shutdown")).FirstOrDefault(File.Exists);
+        if (shutdown == null || Path.GetFullPath(shutdown) != Path.Combine(Root, "stubs/bin/shutdown"))
+            throw new InvalidOperationException("run the tests with tests/run.sh: stubs/bin must come first on PATH");
         StartSimulator();
         Loc.CurrentLanguage = AppSettings.Load().Language; // as Program.Main does
         typeof(Program).GetProperty(nameof(Program.UseMockDevice))!.SetValue(null, true);
@@ -57,7 +76,6 @@ public sealed class App : IDisposable
         StopSimulator();
     }
 
-    // Fails the test when an exception escaped to the form's message loop (each form test's Dispose).
     public void AssertNoUiErrors()
     {
         lock (_uiErrors)

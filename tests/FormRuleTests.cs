@@ -4,17 +4,9 @@ namespace UpsMonitor.Tests;
 
 // The rules, branches and error paths the jobs rest on, inside the running form.
 [Collection("app")]
-public class FormRuleTests : IDisposable
+public class FormRuleTests : FormTest
 {
-    private readonly App app;
-
-    public FormRuleTests(App app)
-    {
-        this.app = app;
-        app.Fresh();
-    }
-
-    public void Dispose() => app.AssertNoUiErrors();
+    public FormRuleTests(App app) : base(app) { }
 
     private static UpsStatus Q1(string output, string battery, string temperature) =>
         UpsStatus.Parse($"(220.0 220.0 {output} 025 50.0 {battery} {temperature} 00000001");
@@ -222,7 +214,7 @@ public class FormRuleTests : IDisposable
     [InlineData(24.0, 24.3, 57.5)] // two batteries double every point
     [InlineData(24.0, 22.0, 10.0)] // the lower line
     [InlineData(24.0, 21.0, 0.0)] // clamped
-    [InlineData(36.0, 40.0, 100.0)] // three batteries; clamped
+    [InlineData(36.0, 40.0, 100.0)] // clamped at 100
     [InlineData(24.0, null, null)]
     public void BatteryPercentEstimate(double? rated, double? volts, double? percent)
     {

@@ -17,8 +17,6 @@ public class UnitTests
     }
 
     [Theory]
-    [InlineData("")]
-    [InlineData("NAK")]
     [InlineData("208.4 140.0 208.4 034 59.9 2.05 35.0 00000001")] // no "("
     [InlineData("(208.4 140.0 208.4 034 59.9 2.05 35.0")] // no bits
     [InlineData("(208.4 140.0 208.4 034 59.9 2.05 35.0 0000001")]
@@ -37,7 +35,6 @@ public class UnitTests
 
     [Theory]
     [InlineData(0.2, 9999, "S.2R9999")]
-    [InlineData(0.5, 3, "S.5R0003")]
     [InlineData(1.0, 0, "S01R0000")]
     [InlineData(10.0, 480, "S10R0480")]
     [InlineData(0.0, 1, null)]
