@@ -169,11 +169,6 @@ public partial class MainForm : Form
         MinimizeBox = true;
         BackColor = ColorBgPage;
         Font = new Font("Segoe UI", 10.5f);
-        if (Program.StartMinimizedToTray)
-        {
-            WindowState = FormWindowState.Minimized;
-            ShowInTaskbar = false;
-        }
 
         _logoImage = LoadEmbeddedLogo();
         _autoShutdownMonitor.UtilityFailDelay = TimeSpan.FromMinutes(_settings.ShutdownDelayMinutes);
@@ -243,6 +238,14 @@ public partial class MainForm : Form
             }
             // Stays equal to _dpiScale when no shrink was applied.
             _postConstructionUiScale = _dpiScale * fitScale;
+        }
+        // Minimised only once sized and placed, with a manual position: Mono restores the size the
+        // window had when minimised, and moves a window at a default location when minimising it.
+        if (Program.StartMinimizedToTray)
+        {
+            StartPosition = FormStartPosition.Manual;
+            WindowState = FormWindowState.Minimized;
+            ShowInTaskbar = false;
         }
         // Pages are laid out again here so they use the final scaled sizes.
         foreach (var page in new[] { _pageDiagram, _pageGauges, _pageBasicInfo, _pageDeviceControl, _pageSchedule, _pageAlertThresholds, _pageShutdownSettings, _pageEmailSettings, _pageOtherSettings, _trendListPanel })
@@ -369,7 +372,8 @@ public partial class MainForm : Form
         {
             case CloseChoice.Close:
                 _isExiting = true;
-                Close();
+                // After this handler returns: Mono raises no FormClosing for a Close nested in it.
+                BeginInvoke(new Action(Close));
                 break;
             case CloseChoice.Hide:
                 MinimizeToTray();

@@ -171,7 +171,7 @@ public partial class MainForm : Form
         if (_radioTestMinutes!.Checked)
         {
             // The cast drops any fractional part of the control's value.
-            var minutesForLog = (int)_numTestMinutes!.Value;
+            var minutesForLog = (int)TypedValue(_numTestMinutes!);
             // The text is chosen per language here because it contains the minute count; any
             // language not listed gets the Chinese text.
             logMessage = Loc.CurrentLanguage switch
@@ -193,7 +193,7 @@ public partial class MainForm : Form
         {
             if (_radioTestMinutes!.Checked)
             {
-                var minutes = (int)_numTestMinutes!.Value;
+                var minutes = (int)TypedValue(_numTestMinutes!);
                 var command = MegatecCommands.TestForMinutes(minutes);
                 // Recorded before the send so a timeout still sets up the grace window below.
                 triggeredTestMinutes = minutes;
@@ -291,6 +291,17 @@ public partial class MainForm : Form
 
         _dataLogger?.LogEvent(Loc.T("自我測試"), logMessage, DateTime.Now);
         RefreshEventLogPanel();
+    }
+
+    // The number as typed, taken in as Windows' Value getter does: Mono's getter misses a typing
+    // that follows a validation which left the text unchanged.
+    private static decimal TypedValue(NumericUpDown box)
+    {
+        if (decimal.TryParse(box.Text, out var typed))
+        {
+            box.Value = Math.Min(Math.Max(typed, box.Minimum), box.Maximum);
+        }
+        return box.Value;
     }
 
     private void BuildPageShutdownSettings()

@@ -472,7 +472,7 @@ public partial class MainForm : Form
             Days = days,
             TestTime = _dtpSelfTestTime.Value.TimeOfDay,
             TestType = _radioSelfTestMinutes.Checked ? ScheduledSelfTestType.Minutes : ScheduledSelfTestType.BatteryTest,
-            TestMinutes = (int)_numSelfTestMinutes.Value
+            TestMinutes = (int)TypedValue(_numSelfTestMinutes)
         };
         _scheduleStore.SelfTestTasks.Add(task);
         _scheduleStore.Save();

@@ -123,6 +123,25 @@ public sealed class App : IDisposable
 
     public void UI(Action a) => UI(() => { a(); return null; });
 
+    // Another MainForm started as Program.Main starts one (with --tray or not), on this form's
+    // thread; returned once shown.
+    public MainForm Start(bool tray)
+    {
+        var startMinimized = typeof(Program).GetProperty(nameof(Program.StartMinimizedToTray))!;
+        startMinimized.SetValue(null, tray);
+        try
+        {
+            var shown = new ManualResetEventSlim();
+            var form = (MainForm)UI(() => { var f = new MainForm(); f.Shown += (_, _) => shown.Set(); f.Show(); return f; })!;
+            Assert.True(shown.Wait(60000), "the window was not shown");
+            return form;
+        }
+        finally { startMinimized.SetValue(null, false); }
+    }
+
+    // Ends it as the tray menu's Exit does.
+    public void Exit(MainForm form) => UI(() => typeof(MainForm).GetMethod("ExitApplication", Any)!.Invoke(form, null));
+
     public static FieldInfo Field(string name) => typeof(MainForm).GetField(name, Any) ?? throw new MissingFieldException(name);
     public T Get<T>(string field) => (T)UI(() => Field(field).GetValue(Form))!;
     public void Set(string field, object? value) => UI(() => Field(field).SetValue(Form, value));
@@ -189,6 +208,15 @@ public sealed class App : IDisposable
         var send = (Task)Call("SendCommandLockedAsync", Get<IUpsTransport>("_transport"), command, 0, (TimeSpan?)TimeSpan.FromMilliseconds(300))!;
         try { send.Wait(10000); }
         catch (AggregateException e) when (e.InnerException is TimeoutException) { }
+    }
+
+    // Types the text over a number field's own as a user does (xdotool: click, select, type).
+    public void Type(NumericUpDown box, string text)
+    {
+        var at = (Point)UI(() => box.PointToScreen(new Point(8, box.Height / 2)))!;
+        foreach (var args in new[] { $"mousemove {at.X} {at.Y} click 1", "key End shift+Home", $"type {text}" })
+            Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false })!.WaitForExit();
+        Until(() => box.Text == text, 10, "the typed text");
     }
 
     // Stops the poll timer and waits out a running poll, so a test can drive the rules alone.

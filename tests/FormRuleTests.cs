@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 
 namespace UpsMonitor.Tests;
 
@@ -207,6 +208,81 @@ public class FormRuleTests : FormTest
                 && e.Message == Loc.T("嘗試停用 USB 選擇性暫停設定失敗。")), 15, "the USB power event");
         }
         finally { Environment.SetEnvironmentVariable("PATH", path); }
+    }
+
+    [Fact]
+    public void TypedMinutes_TakenAtEachApply_AndByASelfTestSchedule()
+    {
+        int mark = app.SimLog.Length;
+        var since = DateTime.Now;
+        var (minutes, scheduleMinutes) = (app.Get<NumericUpDown>("_numTestMinutes"), app.Get<NumericUpDown>("_numSelfTestMinutes"));
+        var store = app.Get<ScheduleStore>("_scheduleStore");
+        try
+        {
+            app.Call("SelectSidebarPage", "device-control");
+            app.UI(() => app.Get<RadioButton>("_radioTestMinutes").Checked = true);
+            foreach (var typed in new[] { "2", "3", "5" })
+            {
+                app.Type(minutes, typed);
+                app.Run("ApplySelectedTestAsync");
+            }
+            Assert.Equal(new[] { "T02", "T03", "T05" }, Regex.Matches(app.SimLog.Substring(mark), "<- (T\\d+)").Cast<Match>().Select(m => m.Groups[1].Value));
+            Assert.Equal(new[] { 2, 3, 5 }.Select(n => $"Self-test triggered for {n} minutes"),
+                app.EventsSince(since).Where(e => e.Category == Loc.T("自我測試")).OrderBy(e => e.Timestamp).Select(e => e.Message));
+            app.Call("SelectSidebarPage", "schedule");
+            app.UI(() => app.Get<RadioButton>("_radioSelfTestMinutes").Checked = true);
+            app.UI(() => app.Get<CheckBox[]>("_scheduleDayChecks")[(int)DateTime.Now.DayOfWeek].Checked = true); // tomorrow
+            foreach (var typed in new[] { "4", "6" })
+            {
+                app.Type(scheduleMinutes, typed);
+                app.Call("AddSelfTestSchedule");
+            }
+            Assert.Equal(new[] { 4, 6 }, ScheduleStore.Load().SelfTestTasks.Select(t => t.TestMinutes));
+        }
+        finally
+        {
+            app.UI(() =>
+            {
+                app.Get<RadioButton>("_radioTest10s").Checked = true;
+                app.Get<RadioButton>("_radioSelfTest10s").Checked = true;
+                foreach (var day in app.Get<CheckBox[]>("_scheduleDayChecks")) day.Checked = false;
+                store.SelfTestTasks.Clear();
+                store.Save();
+            });
+            app.Call("SelectSidebarPage", "current-status");
+            app.Command("CT");
+        }
+    }
+
+    [Fact]
+    public void CloseApp_EndsTheProgram_ThroughItsExitBranch()
+    {
+        var second = app.Start(false);
+        app.Until(() => (bool)App.Field("_connected").GetValue(second)!, 30, "the second window's connection");
+        var since = DateTime.Now;
+        app.Answer = f => f.GetType() == typeof(Form) ? DialogResult.No : App.DefaultAnswer(f); // "Close App"
+        app.UI(() => second.Close());
+        app.Until(() => second.IsDisposed, 10, "the program to end");
+        Assert.Contains(app.EventsSince(since), e => e.Message == Loc.T("已斷線"));
+    }
+
+    [Fact]
+    public void TrayStart_RestoredWhereANormalStartShowsIt()
+    {
+        // Against a second normal start: Mono sizes a second window of one process a little apart.
+        Rectangle ClientBounds(Form f) => (Rectangle)app.UI(() => new Rectangle(f.PointToScreen(Point.Empty), f.ClientSize))!;
+        var normal = app.Start(false);
+        var expected = ClientBounds(normal);
+        app.Exit(normal);
+        var tray = app.Start(true);
+        try
+        {
+            Assert.False((bool)app.UI(() => tray.Visible)!);
+            app.UI(() => typeof(NotifyIcon).GetMethod("OnDoubleClick", App.Any)!.Invoke(App.Field("_trayIcon").GetValue(tray), new object[] { EventArgs.Empty }));
+            for (var end = DateTime.Now.AddSeconds(5); ClientBounds(tray) != expected && DateTime.Now < end;) Thread.Sleep(200);
+            Assert.Equal(expected, ClientBounds(tray));
+        }
+        finally { app.Exit(tray); }
     }
 
     [Theory]
