@@ -269,7 +269,7 @@ public class FormRuleTests : FormTest
     [Fact]
     public void TrayStart_RestoredWhereANormalStartShowsIt()
     {
-        // Against a second normal start: Mono sizes a second window of one process a little apart.
+        // Against a second normal start: under Mono the main test window moves when hidden and restored.
         Rectangle ClientBounds(Form f) => (Rectangle)app.UI(() => new Rectangle(f.PointToScreen(Point.Empty), f.ClientSize))!;
         var normal = app.Start(false);
         var expected = ClientBounds(normal);

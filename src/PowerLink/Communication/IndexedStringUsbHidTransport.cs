@@ -42,8 +42,7 @@ public sealed class IndexedStringUsbHidTransport : IUpsTransport
     public void Connect()
     {
         Disconnect();
-        var device = DeviceList.Local.GetHidDevices(VendorId, ProductId).FirstOrDefault()
-            ?? throw new IOException($"找不到 UPS 裝置 ({Ids}),請確認 UPS 的 USB 排線已正確插好");
+        var device = UsbHidTransport.FindDevice(VendorId, ProductId);
         try
         {
             // 只查字串描述元,不需要讀寫權限。

@@ -29,8 +29,7 @@ public sealed class UsbHidTransport : IUpsTransport
     public void Connect()
     {
         Disconnect();
-        var device = DeviceList.Local.GetHidDevices(VendorId, ProductId).FirstOrDefault()
-            ?? throw new IOException($"找不到 UPS 裝置 ({Ids}),請確認 UPS 的 USB 排線已正確插好");
+        var device = FindDevice(VendorId, ProductId);
         try
         {
             _stream = device.Open();
@@ -40,6 +39,11 @@ public sealed class UsbHidTransport : IUpsTransport
             throw new IOException($"無法開啟這個 USB 裝置 ({Ids}): {ex.Message}", ex);
         }
     }
+
+    // The first HID device with these ids; the form matches the cable hint in the error.
+    internal static HidDevice FindDevice(int vid, int pid) =>
+        DeviceList.Local.GetHidDevices(vid, pid).FirstOrDefault()
+        ?? throw new IOException($"找不到 UPS 裝置 (VID_{vid:X4}&PID_{pid:X4}),請確認 UPS 的 USB 排線已正確插好");
 
     public void Disconnect()
     {
