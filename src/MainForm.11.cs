@@ -148,6 +148,8 @@ namespace UpsMonitor
                     // Cancellation is not a device failure and is never counted.
                     if (ex is OperationCanceledException) return;
                     if (_transport != transportWhenStarted) return;
+                    // A success clears the streak start, so a later step that throws starts a new one.
+                    _softFailureStreakStartedAt ??= DateTime.Now;
                     // Inside the connect grace period, failures are neither shown nor counted.
                     // Past the soft-failure window, the transport is reopened and the streak
                     // restarts.

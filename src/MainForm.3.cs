@@ -29,8 +29,10 @@ public partial class MainForm : Form
             // The half-pixel offset centres the 1 px border on the pixel grid. Subtracting 1 keeps
             // the right and bottom edges inside the panel.
             var rect = new RectangleF(0.5f, 0.5f, statsPanel.Width - 1, statsPanel.Height - 1);
-            UiKit.FillRoundedRect(e.Graphics, new SolidBrush(ColorCardBg), rect, 12f);
-            UiKit.DrawRoundedRect(e.Graphics, new Pen(ColorCardBorder), rect, 12f);
+            using var fill = new SolidBrush(ColorCardBg);
+            using var border = new Pen(ColorCardBorder);
+            UiKit.FillRoundedRect(e.Graphics, fill, rect, 12f);
+            UiKit.DrawRoundedRect(e.Graphics, border, rect, 12f);
             // Vertical divider lines between regions.
             using var dv = new Pen(ColorCardBorder);
             // The divider spacing uses the same sixth of the width as the readouts, so the lines
@@ -375,7 +377,8 @@ public partial class MainForm : Form
             // The selection is read at paint time, so SelectTrendMetric must invalidate every card
             // to move the highlighted border.
             bool selected = _selectedTrendKey == key;
-            UiKit.FillRoundedRect(e.Graphics, new SolidBrush(ColorCardBg), rect, 8f);
+            using var fill = new SolidBrush(ColorCardBg);
+            UiKit.FillRoundedRect(e.Graphics, fill, rect, 8f);
             using var borderPen = new Pen(selected ? color : ColorCardBorder, selected ? 2f : 1f);
             UiKit.DrawRoundedRect(e.Graphics, borderPen, rect, 8f);
             using var stripe = new SolidBrush(color);

@@ -373,8 +373,10 @@ public partial class MainForm
               // Offsetting by half a pixel and shrinking by 1 keeps the 1-pixel rounded border
               // inside the panel bounds.
               var rect = new RectangleF(0.5f, 0.5f, panel.Width - 1, panel.Height - 1);
-              UiKit.FillRoundedRect(graphics, new SolidBrush(ColorCardBg), rect, 12f);
-              UiKit.DrawRoundedRect(graphics, new Pen(ColorCardBorder), rect, 12f);
+              using var fill = new SolidBrush(ColorCardBg);
+              using var border = new Pen(ColorCardBorder);
+              UiKit.FillRoundedRect(graphics, fill, rect, 12f);
+              UiKit.DrawRoundedRect(graphics, border, rect, 12f);
           };
         return panel;
     }
@@ -460,7 +462,8 @@ public partial class MainForm
         _roundedButtons.Add((btnApplyTest, 8f));
         _pageDeviceControl.Controls.Add(btnApplyTest);
 
-        y += testCard.Height + BatteryLowTestMaxGraceMinutes;
+        // The Apply button takes 14 + 32 px below the card; the next header starts 14 px under it.
+        y += testCard.Height + 60;
 
         var otherHeader = CreateSectionHeader(Loc.T("其他"));
         otherHeader.Location = new WinForms_Point(PageX, y);
@@ -483,7 +486,7 @@ public partial class MainForm
               }
 
               using var textBrush = new SolidBrush(WinForms_Color.White);
-              var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+              using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
               e.Graphics.DrawString(_btnToggleBeeper.Text, _btnToggleBeeper.Font, textBrush, _btnToggleBeeper.ClientRectangle, sf);
           };
           _btnToggleBeeper.Click += async (_, _) => await ToggleBeeperAsync();
@@ -509,7 +512,7 @@ public partial class MainForm
               }
 
               using var textBrush = new SolidBrush(WinForms_Color.White);
-              var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
+              using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
               e.Graphics.DrawString(_btnTogglePower.Text, _btnTogglePower.Font, textBrush, _btnTogglePower.ClientRectangle, sf);
           };
           _btnTogglePower.Click += async (_, _) => await TogglePowerAsync();

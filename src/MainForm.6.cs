@@ -274,7 +274,7 @@ public partial class MainForm : Form
         _historyLvSelfTest.Columns.Add(tTime, timeColumnWidth);
         _historyLvSelfTest.Columns.Add(tContent, contentColumnWidth);
         _historyLvSelfTest.Location = new Point(PageX, topMargin);
-        _historyLvSelfTest.Size = new Size(leftListWidth, MinInterCommandGapMs);
+        _historyLvSelfTest.Size = new Size(leftListWidth, panelHeight);
         _historyLvSelfTest.SelectedIndexChanged += (_, _) => RefreshSelfTestChartForSelection();
 
         ToolStripMenuItem copyItem = new(Loc.T("複製"));

@@ -18,7 +18,8 @@ public partial class MainForm : Form
             if (resName == null) return null;
             using var stream = asm.GetManifestResourceStream(resName);
             if (stream == null) return null;
-            using var ms = new System.IO.MemoryStream();
+            // Not disposed: GDI+ reads the image's stream for as long as the image lives.
+            var ms = new System.IO.MemoryStream();
             stream.CopyTo(ms);
             // CopyTo leaves the position at the end. Image.FromStream has to read from the start.
             ms.Position = 0;

@@ -193,7 +193,7 @@ public class PowerFlowPanel : Panel
             _status?.OutputVoltage is { } ov ? $"{ov:0.0} V" : "--",
             _status?.OutputCurrentPercent is { } pct ? $"{Loc.T("負載")} {pct}%" : "--", s, labelZoom);
 
-        DrawConverterBox(g, pRect, inverterColor, isRectifier: true, s, labelZoom);
+        DrawConverterBox(g, pRect, rectifierColor, isRectifier: true, s, labelZoom);
         DrawConverterBox(g, pInv, inverterColor, isRectifier: false, s, labelZoom);
 
         // The middle symbol on the bypass rail is a transformer when bypass is idle, boosting or
