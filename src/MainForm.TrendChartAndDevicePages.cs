@@ -5,22 +5,9 @@ using UpsMonitor.PowerLink;
 using UpsMonitor.PowerLink.Communication;
 using UpsMonitor.PowerLink.Models;
 using UpsMonitor.PowerLink.Protocol;
-using WinFormsColor = System.Drawing.Color;
-using WinFormsFont = System.Drawing.Font;
-using WinForms_Point = System.Drawing.Point;
-using WinForms_Size = System.Drawing.Size;
-using WinForms_Label = System.Windows.Forms.Label;
-using WinForms_Panel = System.Windows.Forms.Panel;
-using WinForms_Button = System.Windows.Forms.Button;
-using WinForms_RadioButton = System.Windows.Forms.RadioButton;
-using WinForms_NumericUpDown = System.Windows.Forms.NumericUpDown;
-using WinForms_Color = System.Drawing.Color;
-using WinForms_ContentAlignment = System.Drawing.ContentAlignment;
-using WinForms_Cursors = System.Windows.Forms.Cursors;
-using WinForms_DockStyle = System.Windows.Forms.DockStyle;
-using WinForms_FlatStyle = System.Windows.Forms.FlatStyle;
-using WinForms_FontStyle = System.Drawing.FontStyle;
-using WinForms_Padding = System.Windows.Forms.Padding;
+using Color = System.Drawing.Color;
+using FontStyle = System.Drawing.FontStyle;
+using Label = System.Windows.Forms.Label;
 using AxisRules = ScottPlot.AxisRules;
 
 namespace UpsMonitor;
@@ -170,7 +157,7 @@ public partial class MainForm
           // hidden until the mouse moves over the plot.
           _trendHoverLine = plot.Add.VerticalLine(xs[0]);
           _trendHoverLine.IsVisible = false;
-          _trendHoverLine.Color = ScottPlot.Color.FromColor(WinFormsColor.FromArgb(160, 160, 160));
+          _trendHoverLine.Color = ScottPlot.Color.FromColor(Color.FromArgb(160, 160, 160));
           _trendHoverLine.LinePattern = ScottPlot.LinePattern.Dotted;
           _trendHoverLine.LineWidth = 1;
           _trendPlot.Refresh();
@@ -263,7 +250,7 @@ public partial class MainForm
              : $"{record.Timestamp:yyyy-MM-dd HH:mm:ss}\n{metric.Label}: {value:0.0} {metric.Unit}";
          var textSize = TextRenderer.MeasureText(info, Font);
           // The extra 16 in height matches the label's 8-pixel top and bottom padding.
-          _trendHoverBox.Size = new WinForms_Size(textSize.Width + PageX, textSize.Height + 16);
+          _trendHoverBox.Size = new Size(textSize.Width + 24, textSize.Height + 16);
 
          var left = e.X + 16;
          var top = e.Y - _trendHoverBox.Height - 12;
@@ -278,21 +265,21 @@ public partial class MainForm
              top = e.Y + 16;
          }
 
-          _trendHoverBox.Location = new WinForms_Point(left, top);
+          _trendHoverBox.Location = new Point(left, top);
           // The label is created on the first hover only. Later moves just replace its text.
           if (_trendHoverBox.Controls.Count == 0)
           {
-              var textLabel = new WinForms_Label
+              var textLabel = new Label
               {
                   AutoSize = false,
-                  Dock = WinForms_DockStyle.Fill,
-                  TextAlign = WinForms_ContentAlignment.MiddleLeft,
-                  Padding = new WinForms_Padding(12, 8, 12, 8),
-                  ForeColor = WinForms_Color.FromArgb(50, 50, 50),
+                  Dock = DockStyle.Fill,
+                  TextAlign = ContentAlignment.MiddleLeft,
+                  Padding = new Padding(12, 8, 12, 8),
+                  ForeColor = Color.FromArgb(50, 50, 50),
                   };
              _trendHoverBox.Controls.Add(textLabel);
          }
-         ((WinForms_Label)_trendHoverBox.Controls[0]).Text = info;
+         ((Label)_trendHoverBox.Controls[0]).Text = info;
          _trendHoverBox.Visible = true;
          _trendHoverBox.Invalidate();
          _trendPlot.Refresh();
@@ -314,7 +301,7 @@ public partial class MainForm
         int y = PageX, cardW = 879;
 
         var upsHeader = CreateSectionHeader(Loc.T("UPS 基本資訊"));
-        upsHeader.Location = new WinForms_Point(PageX, y);
+        upsHeader.Location = new Point(PageX, y);
         _pageBasicInfo.Controls.Add(upsHeader);
         y += upsHeader.Height + 10;
 
@@ -329,7 +316,7 @@ public partial class MainForm
         y += upsCard.Height + 22;
 
         var ratedHeader = CreateSectionHeader(Loc.T("UPS 額定資訊"));
-        ratedHeader.Location = new WinForms_Point(PageX, y);
+        ratedHeader.Location = new Point(PageX, y);
         _pageBasicInfo.Controls.Add(ratedHeader);
         y += ratedHeader.Height + 10;
 
@@ -347,7 +334,7 @@ public partial class MainForm
         y += ratedCard.Height + 22;
 
         var appHeader = CreateSectionHeader(Loc.T("軟體資訊"));
-        appHeader.Location = new WinForms_Point(PageX, y);
+        appHeader.Location = new Point(PageX, y);
         _pageBasicInfo.Controls.Add(appHeader);
         y += appHeader.Height + 10;
 
@@ -358,12 +345,12 @@ public partial class MainForm
         _infoAppVersionVal.Text = AppUpdater.GetCurrentVersionText();
     }
 
-    private static WinForms_Panel CreateCardPanel(int x, int y, int w, int h)
+    private static Panel CreateCardPanel(int x, int y, int w, int h)
     {
-        var panel = new WinForms_Panel
+        var panel = new Panel
         {
-            Location = new WinForms_Point(x, y),
-            Size = new WinForms_Size(w, h),
+            Location = new Point(x, y),
+            Size = new Size(w, h),
                BackColor = ColorCardBg,
            };
           panel.Paint += (_, e) =>
@@ -381,23 +368,23 @@ public partial class MainForm
         return panel;
     }
 
-    private static WinForms_Label AddInfoRow(WinForms_Panel parent, string label, int x, int y, int valueX)
+    private static Label AddInfoRow(Panel parent, string label, int x, int y, int valueX)
     {
-        var lbl = new WinForms_Label
+        var lbl = new Label
         {
             Text = label,
-            Font = new WinFormsFont("Segoe UI", 10.5f),
+            Font = new Font("Segoe UI", 10.5f),
             ForeColor = ColorTextMuted,
             AutoSize = true,
-            Location = new WinForms_Point(x, y),
+            Location = new Point(x, y),
         };
-        var val = new WinForms_Label
+        var val = new Label
         {
             Text = "--",
-            Font = new WinFormsFont("Segoe UI", 10.5f, WinForms_FontStyle.Bold),
+            Font = new Font("Segoe UI", 10.5f, FontStyle.Bold),
               ForeColor = ColorBrandAccent,
               AutoSize = true,
-                  Location = new WinForms_Point(valueX, y),
+                  Location = new Point(valueX, y),
               };
           parent.Controls.Add(lbl);
           parent.Controls.Add(val);
@@ -409,7 +396,7 @@ public partial class MainForm
     {
         // Measure with the same font AddInfoRow uses for labels, so the computed column clears the
         // rendered text.
-        using var font = new WinFormsFont("Segoe UI", 10.5f);
+        using var font = new Font("Segoe UI", 10.5f);
         int maxLabelWidth = 0;
         foreach (var label in labels)
         {
@@ -430,32 +417,32 @@ public partial class MainForm
         int y = PageX, cardW = 879;
 
         var testHeader = CreateSectionHeader(Loc.T("UPS 自測"));
-        testHeader.Location = new WinForms_Point(PageX, y);
+        testHeader.Location = new Point(PageX, y);
         _pageDeviceControl.Controls.Add(testHeader);
         y += testHeader.Height + 10;
 
         var testCard = CreateCardPanel(PageX, y, cardW, 150);
         _pageDeviceControl.Controls.Add(testCard);
 
-        _radioTest10s = new WinForms_RadioButton { Text = Loc.T("UPS 自我測試 10 秒鐘"), Checked = true, AutoSize = true, Location = new WinForms_Point(16, 14), Font = new WinFormsFont("Segoe UI", 10.5f) };
+        _radioTest10s = new RadioButton { Text = Loc.T("UPS 自我測試 10 秒鐘"), Checked = true, AutoSize = true, Location = new Point(16, 14), Font = new Font("Segoe UI", 10.5f) };
         testCard.Controls.Add(_radioTest10s);
-        _radioTestMinutes = new WinForms_RadioButton { Text = Loc.T("UPS 自我測試(1-99):"), AutoSize = true, Location = new WinForms_Point(16, 44), Font = new WinFormsFont("Segoe UI", 10.5f) };
+        _radioTestMinutes = new RadioButton { Text = Loc.T("UPS 自我測試(1-99):"), AutoSize = true, Location = new Point(16, 44), Font = new Font("Segoe UI", 10.5f) };
         testCard.Controls.Add(_radioTestMinutes);
         // These bounds match the 1–99 minute range in the radio button text.
-        _numTestMinutes = new WinForms_NumericUpDown { Minimum = 1, Maximum = 99, Value = 10, Size = new WinForms_Size(56, PageX), Location = new WinForms_Point(220, 42) };
+        _numTestMinutes = new NumericUpDown { Minimum = 1, Maximum = 99, Value = 10, Size = new Size(56, 24), Location = new Point(220, 42) };
         testCard.Controls.Add(_numTestMinutes);
-        var minuteUnit = new WinForms_Label { Text = Loc.T("分鐘"), Font = new WinFormsFont("Segoe UI", 10.5f), ForeColor = ColorTextMuted, AutoSize = true, Location = new WinForms_Point(282, 46) };
+        var minuteUnit = new Label { Text = Loc.T("分鐘"), Font = new Font("Segoe UI", 10.5f), ForeColor = ColorTextMuted, AutoSize = true, Location = new Point(282, 46) };
         testCard.Controls.Add(minuteUnit);
-        _radioTestUntilLow = new WinForms_RadioButton { Text = Loc.T("UPS 自我測試到電池低電壓"), AutoSize = true, Location = new WinForms_Point(16, 74), Font = new WinFormsFont("Segoe UI", 10.5f) };
+        _radioTestUntilLow = new RadioButton { Text = Loc.T("UPS 自我測試到電池低電壓"), AutoSize = true, Location = new Point(16, 74), Font = new Font("Segoe UI", 10.5f) };
         testCard.Controls.Add(_radioTestUntilLow);
-        _radioCancelTest = new WinForms_RadioButton { Text = Loc.T("UPS 取消自測"), AutoSize = true, Location = new WinForms_Point(16, 104), Font = new WinFormsFont("Segoe UI", 10.5f) };
+        _radioCancelTest = new RadioButton { Text = Loc.T("UPS 取消自測"), AutoSize = true, Location = new Point(16, 104), Font = new Font("Segoe UI", 10.5f) };
         testCard.Controls.Add(_radioCancelTest);
 
-        var btnApplyTest = new WinForms_Button { Text = Loc.T("套用"), Size = new WinForms_Size(120, 32), Location = new WinForms_Point(cardW - 120, testCard.Bottom + 14) };
-        btnApplyTest.FlatStyle = WinForms_FlatStyle.Flat;
+        var btnApplyTest = new Button { Text = Loc.T("套用"), Size = new Size(120, 32), Location = new Point(cardW - 120, testCard.Bottom + 14) };
+        btnApplyTest.FlatStyle = FlatStyle.Flat;
         btnApplyTest.BackColor = ColorBrandAccent;
-        btnApplyTest.ForeColor = WinForms_Color.White;
-        btnApplyTest.Cursor = WinForms_Cursors.Hand;
+        btnApplyTest.ForeColor = Color.White;
+        btnApplyTest.Cursor = Cursors.Hand;
         btnApplyTest.FlatAppearance.BorderSize = 0;
         btnApplyTest.Click += async (_, _) => await ApplySelectedTestAsync();
         UiKit.ApplyRoundedRegion(btnApplyTest, 8f);
@@ -466,15 +453,15 @@ public partial class MainForm
         y += testCard.Height + 60;
 
         var otherHeader = CreateSectionHeader(Loc.T("其他"));
-        otherHeader.Location = new WinForms_Point(PageX, y);
+        otherHeader.Location = new Point(PageX, y);
         _pageDeviceControl.Controls.Add(otherHeader);
         y += otherHeader.Height + 10;
 
-          _btnToggleBeeper = new WinForms_Button { Text = Loc.T("切換蜂鳴器"), Size = new WinForms_Size(250, 32), Location = new WinForms_Point(PageX, y) };
-          _btnToggleBeeper.FlatStyle = WinForms_FlatStyle.Flat;
+          _btnToggleBeeper = new Button { Text = Loc.T("切換蜂鳴器"), Size = new Size(250, 32), Location = new Point(PageX, y) };
+          _btnToggleBeeper.FlatStyle = FlatStyle.Flat;
           _btnToggleBeeper.BackColor = ColorSecondaryButton;
-          _btnToggleBeeper.ForeColor = WinForms_Color.White;
-          _btnToggleBeeper.Cursor = WinForms_Cursors.Hand;
+          _btnToggleBeeper.ForeColor = Color.White;
+          _btnToggleBeeper.Cursor = Cursors.Hand;
           _btnToggleBeeper.FlatAppearance.BorderSize = 0;
           // A disabled flat button draws greyed text. This repaints the caption in white so it
           // stays readable on the coloured background.
@@ -485,7 +472,7 @@ public partial class MainForm
                   return;
               }
 
-              using var textBrush = new SolidBrush(WinForms_Color.White);
+              using var textBrush = new SolidBrush(Color.White);
               using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
               e.Graphics.DrawString(_btnToggleBeeper.Text, _btnToggleBeeper.Font, textBrush, _btnToggleBeeper.ClientRectangle, sf);
           };
@@ -493,14 +480,14 @@ public partial class MainForm
           UiKit.ApplyRoundedRegion(_btnToggleBeeper, 8f);
           _roundedButtons.Add((_btnToggleBeeper, 8f));
           _pageDeviceControl.Controls.Add(_btnToggleBeeper);
-          _lblBeeperStatus = new WinForms_Label { Text = "", AutoSize = true, Location = new WinForms_Point(PageX, y + _btnToggleBeeper.Height + 6), ForeColor = ColorDangerRed, Font = new WinFormsFont("Segoe UI", 10), Visible = false };
+          _lblBeeperStatus = new Label { Text = "", AutoSize = true, Location = new Point(PageX, y + _btnToggleBeeper.Height + 6), ForeColor = ColorDangerRed, Font = new Font("Segoe UI", 10), Visible = false };
           _pageDeviceControl.Controls.Add(_lblBeeperStatus);
 
-          _btnTogglePower = new WinForms_Button { Text = Loc.T("關閉 UPS"), Size = new WinForms_Size(190, 32), Location = new WinForms_Point(290, y) };
-          _btnTogglePower.FlatStyle = WinForms_FlatStyle.Flat;
+          _btnTogglePower = new Button { Text = Loc.T("關閉 UPS"), Size = new Size(190, 32), Location = new Point(290, y) };
+          _btnTogglePower.FlatStyle = FlatStyle.Flat;
           _btnTogglePower.BackColor = ColorBrandAccent;
-          _btnTogglePower.ForeColor = WinForms_Color.White;
-          _btnTogglePower.Cursor = WinForms_Cursors.Hand;
+          _btnTogglePower.ForeColor = Color.White;
+          _btnTogglePower.Cursor = Cursors.Hand;
           _btnTogglePower.FlatAppearance.BorderSize = 0;
           // Same white-caption repaint as the beeper button, for when the power button is
           // disabled.
@@ -511,7 +498,7 @@ public partial class MainForm
                   return;
               }
 
-              using var textBrush = new SolidBrush(WinForms_Color.White);
+              using var textBrush = new SolidBrush(Color.White);
               using var sf = new StringFormat { Alignment = StringAlignment.Center, LineAlignment = StringAlignment.Center };
               e.Graphics.DrawString(_btnTogglePower.Text, _btnTogglePower.Font, textBrush, _btnTogglePower.ClientRectangle, sf);
           };
@@ -525,6 +512,6 @@ public partial class MainForm
     {
         // An output below 5 V counts as powered off. A null output voltage is never treated as
         // off.
-        return status.OutputVoltage is { } ov && ov < 5;
+        return status.OutputVoltage is { } ov && ov < PowerOffVoltageThreshold;
     }
 }

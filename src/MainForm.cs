@@ -11,7 +11,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Task = System.Threading.Tasks.Task;
-using Messagebox = System.Windows.Forms.MessageBox;
 using Button = System.Windows.Forms.Button;
 using Timer = System.Windows.Forms.Timer;
 
@@ -136,7 +135,7 @@ public partial class MainForm : Form
     private DateTime? _brandLockGraceUntil = null;
     private bool _brandLockTriggered = false;
     private readonly Panel _headerPanel;
-    private readonly Panel _headerAccentBar;
+    private readonly Panel _headerBottomBorder;
     private readonly PictureBox _picLogo;
     private readonly Label _lblLogoFallback;
     private Image _logoImage;
@@ -155,7 +154,7 @@ public partial class MainForm : Form
     private readonly SegmentedTabControl _subTabBar;
     private readonly Panel _subPageHost;
     private readonly Panel _pageDiagram, _pageGauges, _pageTrend;
-    private readonly Panel _pageBasicInfo, _pageDeviceControl, _pageOtherSettings, _pageSchedule;
+    private readonly Panel _pageBasicInfo, _pageDeviceControl, _pageHistory, _pageSchedule;
     private readonly Panel _pageShutdownSettings, _pageAlertThresholds, _pageEmailSettings;
     private Dictionary<string, Panel> _topLevelPages;
     private Panel[] _subPages;
