@@ -186,7 +186,7 @@ public sealed class App : IDisposable
     /// <summary>
     /// The start of each form test: simulator back to its defaults, dialogs answered as usual,
     /// connected (the Connect button when auto-reconnect is not at work), the output on, and the
-    /// brand check (job 17: it refuses the simulator a minute after connecting) disarmed.
+    /// brand check (it refuses the simulator a minute after connecting) disarmed.
     /// </summary>
     public void Fresh()
     {

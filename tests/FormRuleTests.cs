@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 
 namespace UpsMonitor.Tests;
 
-// The rules, branches and error paths the jobs rest on, inside the running form.
+// The rules, branches and error paths the features rest on, inside the running form.
 [Collection("app")]
 public class FormRuleTests : FormTest
 {
