@@ -531,12 +531,12 @@ public partial class MainForm : Form
                 AutoSize = true,
                 Location = new Point(PageX, PageX),
             };
-            _pageOtherSettings.Controls.Add(notAvailable);
+            _pageHistory.Controls.Add(notAvailable);
             return;
         }
 
-        _pageOtherSettings.Controls.Add(_historySubPageHost);
-        _pageOtherSettings.Controls.Add(_historySubTabBar);
+        _pageHistory.Controls.Add(_historySubPageHost);
+        _pageHistory.Controls.Add(_historySubTabBar);
         // SelectHistorySubPage uses this index directly, so the tab order must match the order of
         // _historySubPages.
         _historySubTabBar.SelectedIndexChanged += (_, _) => SelectHistorySubPage(_historySubTabBar.SelectedIndex);

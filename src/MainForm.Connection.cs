@@ -327,7 +327,7 @@ public partial class MainForm : Form
 
     private void RememberIfNewDevice(IUpsTransport transport)
     {
-        (int vid, int pid, string name, string kind)? signature = transport switch
+        (int vid, int pid, string kind, string displayName)? signature = transport switch
         {
             IndexedStringUsbHidTransport indexed => (indexed.VendorId, indexed.ProductId, "indexed", "USB String Descriptor"),
             UsbHidTransport hid => (hid.VendorId, hid.ProductId, "hid", "USB HID"),
@@ -342,7 +342,7 @@ public partial class MainForm : Form
                             || _settings.LearnedDevices.Any(e => e.VendorId == vid && e.ProductId == pid);
         if (alreadyKnown) return;
 
-        _settings.LearnedDevices.Add(new AppSettings.LearnedDevice(vid, pid, signature.Value.name, signature.Value.kind));
+        _settings.LearnedDevices.Add(new AppSettings.LearnedDevice(vid, pid, signature.Value.kind, signature.Value.displayName));
         _settings.Save();
     }
 
@@ -496,11 +496,11 @@ public partial class MainForm : Form
         // 13.2 V is 100 %. Below 11.1 V the slope is 50 % per volt, above it about 40 % per volt.
         // For example, 12.15 V on a 12 V pack gives 15 + 1.05 / 2.1 × 85 = 57.5 %. A 24 V pack
         // doubles every threshold.
-        double lowZero = 11.0 * mult, lowHigh = 10.0, highZero = 11.1 * mult, highHigh = 15.0;
-        double knee = 13.2 * mult, kneeHigh = 100.0;
-        double percent = v >= highZero
-            ? highHigh + (v - highZero) / (knee - highZero) * (kneeHigh - highHigh)
-            : lowHigh + (v - lowZero) / (highZero - lowZero) * (highHigh - lowHigh);
+        double lowVoltage = 11.0 * mult, lowPercent = 10.0, kneeVoltage = 11.1 * mult, kneePercent = 15.0;
+        double fullVoltage = 13.2 * mult, fullPercent = 100.0;
+        double percent = v >= kneeVoltage
+            ? kneePercent + (v - kneeVoltage) / (fullVoltage - kneeVoltage) * (fullPercent - kneePercent)
+            : lowPercent + (v - lowVoltage) / (kneeVoltage - lowVoltage) * (kneePercent - lowPercent);
         return Math.Min(Math.Max(percent, 0), 100);
     }
 

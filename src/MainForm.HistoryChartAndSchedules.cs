@@ -267,20 +267,20 @@ public partial class MainForm : Form
         // time labels are measured before they are on the page, so they use TextRenderer instead.
         _pageSchedule.Font = Font;
 
-        var h = CreateSectionHeader(Loc.T("排程"));
-        h.Location = new Point(PageX, y);
-        _pageSchedule.Controls.Add(h);
-        y += h.Height + 10;
+        var header = CreateSectionHeader(Loc.T("排程"));
+        header.Location = new Point(PageX, y);
+        _pageSchedule.Controls.Add(header);
+        y += header.Height + 10;
 
         _lvScheduleTasks.Location = new Point(PageX, y);
         _lvScheduleTasks.Size = new Size(contentWidth, 260);
         var headerFont = _lvScheduleTasks.Font;
         string colEnabled = Loc.T("啟用"), colType = Loc.T("類型"), colDays = Loc.T("星期");
-        // Each column is at least its fixed minimum, or its header text width plus PageX padding,
+        // Each column is at least its fixed minimum, or its header text width plus 24 px padding,
         // whichever is wider.
-        int widthEnabled = Math.Max(50, TextRenderer.MeasureText(colEnabled, headerFont).Width + PageX);
-        int widthType = Math.Max(70, TextRenderer.MeasureText(colType, headerFont).Width + PageX);
-        int widthDays = Math.Max(90, TextRenderer.MeasureText(colDays, headerFont).Width + PageX);
+        int widthEnabled = Math.Max(50, TextRenderer.MeasureText(colEnabled, headerFont).Width + 24);
+        int widthType = Math.Max(70, TextRenderer.MeasureText(colType, headerFont).Width + 24);
+        int widthDays = Math.Max(90, TextRenderer.MeasureText(colDays, headerFont).Width + 24);
         // The details column takes the remaining width but never drops below 150, so long
         // translated headers can push the total past contentWidth.
         int widthDetails = Math.Max(150, contentWidth - widthEnabled - widthType - widthDays - 4);
@@ -363,7 +363,7 @@ public partial class MainForm : Form
         var lblShutdown = new Label { Text = Loc.T("關機時間:"), AutoSize = true, Location = new Point(PageX, y + 4) };
         int shutdownControlX = PageX + TextRenderer.MeasureText(lblShutdown.Text, Font).Width + 12;
         _dtpScheduleShutdown.Location = new Point(shutdownControlX, y);
-        _dtpScheduleShutdown.Size = new Size(100, PageX);
+        _dtpScheduleShutdown.Size = new Size(100, 24);
         // The defaults show an overnight schedule: shutdown at 18:00 and restore at 08:00. A
         // restore time earlier than the shutdown time means the next day.
         _dtpScheduleShutdown.Value = DateTime.Today.AddHours(18);
@@ -372,7 +372,7 @@ public partial class MainForm : Form
         var lblRestore = new Label { Text = Loc.T("恢復時間:"), AutoSize = true, Location = new Point(restoreLabelX, y + 4) };
         int restoreControlX = restoreLabelX + TextRenderer.MeasureText(lblRestore.Text, Font).Width + 12;
         _dtpScheduleRestore.Location = new Point(restoreControlX, y);
-        _dtpScheduleRestore.Size = new Size(100, PageX);
+        _dtpScheduleRestore.Size = new Size(100, 24);
         _dtpScheduleRestore.Value = DateTime.Today.AddHours(8);
 
         _pageSchedule.Controls.Add(lblShutdown);
@@ -385,7 +385,7 @@ public partial class MainForm : Form
         var lblSelfTest = new Label { Text = Loc.T("測試時間:"), AutoSize = true, Location = new Point(PageX, y + 4) };
         int selfTestTimeX = PageX + TextRenderer.MeasureText(lblSelfTest.Text, Font).Width + 12;
         _dtpSelfTestTime.Location = new Point(selfTestTimeX, y);
-        _dtpSelfTestTime.Size = new Size(100, PageX);
+        _dtpSelfTestTime.Size = new Size(100, 24);
         _dtpSelfTestTime.Value = DateTime.Today.AddHours(9);
         _pageSchedule.Controls.Add(lblSelfTest);
         _pageSchedule.Controls.Add(_dtpSelfTestTime);
@@ -401,7 +401,7 @@ public partial class MainForm : Form
         _radioSelfTestMinutes.Location = new Point(minLabelX, y + 4);
         _pageSchedule.Controls.Add(_radioSelfTestMinutes);
         int minControlX = minLabelX + _radioSelfTestMinutes.PreferredSize.Width + 12;
-        _numSelfTestMinutes.Size = new Size(56, PageX);
+        _numSelfTestMinutes.Size = new Size(56, 24);
         _numSelfTestMinutes.Location = new Point(minControlX, y);
         _pageSchedule.Controls.Add(_numSelfTestMinutes);
         y += 40;

@@ -59,16 +59,16 @@ public partial class MainForm : Form
         // Visibility is keyed by the localized series label. The keys must be the same Loc.T
         // strings used when the series were added. A missing key, a hidden series or a null
         // reading drops that line.
-        if (_historySeriesVisible.TryGetValue(Loc.T("輸入電壓 (V)"), out bool vIn) && vIn && record.InputVoltage.HasValue)
+        if (_historySeriesVisible.TryGetValue(Loc.T("輸入電壓 (V)"), out bool inputShown) && inputShown && record.InputVoltage.HasValue)
             lines.Add($"{Loc.T("輸入電壓")}: {record.InputVoltage:0.0} V");
-        if (_historySeriesVisible.TryGetValue(Loc.T("輸出電壓 (V)"), out bool vOut) && vOut && record.OutputVoltage.HasValue)
+        if (_historySeriesVisible.TryGetValue(Loc.T("輸出電壓 (V)"), out bool outputShown) && outputShown && record.OutputVoltage.HasValue)
             lines.Add($"{Loc.T("輸出電壓")}: {record.OutputVoltage:0.0} V");
         // Battery percent is estimated from voltage for each record. Null voltage or no estimate
         // leaves the line out.
         double? batteryPercent = EstimateBatteryPercent(record.BatteryVoltage);
-        if (_historySeriesVisible.TryGetValue(Loc.T("電池容量 (%)"), out bool vBatt) && vBatt && batteryPercent.HasValue)
+        if (_historySeriesVisible.TryGetValue(Loc.T("電池容量 (%)"), out bool batteryShown) && batteryShown && batteryPercent.HasValue)
             lines.Add($"{Loc.T("電池容量")}: {batteryPercent:0}%");
-        if (_historySeriesVisible.TryGetValue(Loc.T("負載 (%)"), out bool vLoad) && vLoad && record.LoadPercent.HasValue)
+        if (_historySeriesVisible.TryGetValue(Loc.T("負載 (%)"), out bool loadShown) && loadShown && record.LoadPercent.HasValue)
             lines.Add($"{Loc.T("負載")}: {record.LoadPercent}%");
         string text = string.Join("\n", lines);
 
@@ -270,7 +270,7 @@ public partial class MainForm : Form
         string tTime = Loc.T("時間");
         string tContent = Loc.T("內容");
         int timeColumnWidth = Math.Max(120, TextRenderer.MeasureText("2026-07-30 12:34:56", headerFont).Width + selfTestTimeColumnHeaderPadding);
-        int contentColumnWidth = Math.Max(100, leftListWidth - timeColumnWidth - PageX);
+        int contentColumnWidth = Math.Max(100, leftListWidth - timeColumnWidth - 24);
         _historyLvSelfTest.Columns.Add(tTime, timeColumnWidth);
         _historyLvSelfTest.Columns.Add(tContent, contentColumnWidth);
         _historyLvSelfTest.Location = new Point(PageX, topMargin);

@@ -110,30 +110,30 @@ public partial class MainForm : Form
         // 備用供電(市電中斷)關機防呆:市電真的中斷,電腦其實也用 UPS 電池在跑。所以「幾分鐘後關機/休眠」
         // 和「最後倒數視窗給你幾秒反悔」兩個選項,放在一起看才說得通。
         int pageContentWidth = 879;
-        var labelDelayPrefix = new Font("Segoe UI", 10.5f);
+        var labelFont = new Font("Segoe UI", 10.5f);
         var bodyFont = new Font("Segoe UI", 10.5f);
-        int thisY = y;
+        int currentY = y;
         var lblDelayPrefix = new Label
         {
             Text = Loc.T("市電中斷超過"),
-            Font = labelDelayPrefix,
+            Font = labelFont,
             ForeColor = ColorTextPrimary,
             AutoSize = true,
-            Location = new Point(x, thisY + 4),
+            Location = new Point(x, currentY + 4),
         };
         // The translated prefix differs in length per language, so it is measured and the spin box
         // goes 12 px after it.
-        int delayPrefixWidth = TextRenderer.MeasureText(lblDelayPrefix.Text, labelDelayPrefix).Width;
+        int delayPrefixWidth = TextRenderer.MeasureText(lblDelayPrefix.Text, labelFont).Width;
         int delayControlX = x + delayPrefixWidth + 12;
         _numShutdownDelay.Minimum = 1; // 最小 1 分鐘防止誤按瞬間關機
-        _numShutdownDelay.Maximum = (decimal)BatteryLowTestMaxGraceMinutes;
+        _numShutdownDelay.Maximum = 60;
         _numShutdownDelay.DecimalPlaces = 0;
         // NumericUpDown throws if Value falls outside Minimum..Maximum, so the stored setting is
         // clamped first. Like the other controls on this page, the value is set before the handler
         // is attached, so building the page triggers no save and no monitor update.
         _numShutdownDelay.Value = (decimal)Math.Min(Math.Max(_settings.ShutdownDelayMinutes, 1), 60);
-        _numShutdownDelay.Size = new Size(56, PageX);
-        _numShutdownDelay.Location = new Point(delayControlX, thisY);
+        _numShutdownDelay.Size = new Size(56, 24);
+        _numShutdownDelay.Location = new Point(delayControlX, currentY);
         // Besides saving, this pushes the new delay to the running monitor. The setting is written
         // first because the monitor's TimeSpan is built from it. For example, 5 becomes
         // TimeSpan.FromMinutes(5.0).
@@ -151,11 +151,11 @@ public partial class MainForm : Form
             ForeColor = ColorTextMuted,
             AutoSize = false,
             Size = new Size(delaySuffixMaxWidth, delaySuffixHeight),
-            Location = new Point(delayControlEnd, thisY + 2)
+            Location = new Point(delayControlEnd, currentY + 2)
         };
         // The row advances at least 30 px even for a one-line suffix. A 40 px wrapped suffix
         // advances 40 + 2 + 2 = 44.
-        thisY += Math.Max(30, delaySuffixHeight + 2) + 2;
+        currentY += Math.Max(30, delaySuffixHeight + 2) + 2;
         string delayHintText = Loc.T("若 UPS 回報電量過低,不受此延遲限制,會立即開始倒數。");
         int delayHintHeight = MeasureWrappedHeight(delayHintText, bodyFont, pageContentWidth);
         var lblDelayHint = new Label
@@ -165,25 +165,25 @@ public partial class MainForm : Form
             ForeColor = ColorTextMuted,
             AutoSize = false,
             Size = new Size(pageContentWidth, delayHintHeight),
-            Location = new Point(x, thisY)
+            Location = new Point(x, currentY)
         };
-        thisY += delayHintHeight + 10;
+        currentY += delayHintHeight + 10;
         var lblAction = new Label
         {
             Text = Loc.T("觸發時執行:"),
-            Font = labelDelayPrefix,
+            Font = labelFont,
             ForeColor = ColorTextPrimary,
             AutoSize = true,
-            Location = new Point(x, thisY + 4)
+            Location = new Point(x, currentY + 4)
         };
-        int actionX = x + TextRenderer.MeasureText(lblAction.Text, labelDelayPrefix).Width + 12;
+        int actionX = x + TextRenderer.MeasureText(lblAction.Text, labelFont).Width + 12;
 
         _radioShutdownActionShutdown.Text = Loc.T("關機");
         _radioShutdownActionShutdown.Font = new Font("Segoe UI", 10.5f);
         _radioShutdownActionShutdown.ForeColor = ColorTextPrimary;
         _radioShutdownActionShutdown.AutoSize = true;
         _radioShutdownActionShutdown.Checked = !_settings.ShutdownActionIsHibernate;
-        _radioShutdownActionShutdown.Location = new Point(actionX, thisY);
+        _radioShutdownActionShutdown.Location = new Point(actionX, currentY);
         // Moving the selection raises CheckedChanged on both radio buttons. Only the one that
         // became checked writes the setting, so each switch saves once.
         _radioShutdownActionShutdown.CheckedChanged += (_, _) => { if (!_radioShutdownActionShutdown.Checked) return; _settings.ShutdownActionIsHibernate = false; _settings.Save(); UpdateShutdownExampleText(); };
@@ -194,11 +194,11 @@ public partial class MainForm : Form
         _radioShutdownActionHibernate.ForeColor = ColorTextPrimary;
         _radioShutdownActionHibernate.AutoSize = true;
         _radioShutdownActionHibernate.Checked = _settings.ShutdownActionIsHibernate;
-        _radioShutdownActionHibernate.Location = new Point(radioShutdownEnd, thisY);
+        _radioShutdownActionHibernate.Location = new Point(radioShutdownEnd, currentY);
         // Same rule as the shutdown radio: the handler returns early when this button was the one
         // unchecked.
         _radioShutdownActionHibernate.CheckedChanged += (_, _) => { if (!_radioShutdownActionHibernate.Checked) return; _settings.ShutdownActionIsHibernate = true; _settings.Save(); UpdateShutdownExampleText(); };
-        thisY += 28;
+        currentY += 28;
         var hintFont = new Font("Segoe UI", 9.5f);
         string hintText = Loc.T("休眠需系統本身已在電源選項啟用,未啟用時休眠會直接失敗(會跳出提示,不會改用關機頂替)");
         int hintHeight = MeasureWrappedHeight(hintText, hintFont, pageContentWidth);
@@ -209,23 +209,23 @@ public partial class MainForm : Form
             ForeColor = ColorTextMuted,
             AutoSize = false,
             Size = new Size(pageContentWidth, hintHeight),
-            Location = new Point(x, thisY)
+            Location = new Point(x, currentY)
         };
-        thisY += hintHeight + 20;
+        currentY += hintHeight + 20;
 
         _chkTurnOffUpsOutput.Text = Loc.T("關閉 UPS 輸出");
         _chkTurnOffUpsOutput.Font = new Font("Segoe UI", 10.5f);
         _chkTurnOffUpsOutput.ForeColor = ColorTextPrimary;
         _chkTurnOffUpsOutput.AutoSize = true;
         _chkTurnOffUpsOutput.Checked = _settings.TurnOffUpsOutputOnShutdown;
-        _chkTurnOffUpsOutput.Location = new Point(x, thisY);
+        _chkTurnOffUpsOutput.Location = new Point(x, currentY);
         _chkTurnOffUpsOutput.CheckedChanged += (_, _) =>
         {
             _settings.TurnOffUpsOutputOnShutdown = _chkTurnOffUpsOutput.Checked;
             _cmbUpsOutputOffDelay.Enabled = _chkTurnOffUpsOutput.Checked;
             _settings.Save();
         };
-        thisY += 30;
+        currentY += 30;
         // The off-delay row and its note are indented by PageX to read as sub-options of the
         // checkbox above.
         int delayRowX = x + PageX;
@@ -235,12 +235,12 @@ public partial class MainForm : Form
             Font = bodyFont,
             ForeColor = ColorTextPrimary,
             AutoSize = true,
-            Location = new Point(delayRowX, thisY + 4)
+            Location = new Point(delayRowX, currentY + 4)
         };
         int comboX = delayRowX + (int)Math.Round(TextRenderer.MeasureText(lblDelay.Text, bodyFont).Width / _dpiScale) + 8;
         _cmbUpsOutputOffDelay.DropDownStyle = ComboBoxStyle.DropDownList;
-        _cmbUpsOutputOffDelay.Size = new Size(64, PageX);
-        _cmbUpsOutputOffDelay.Location = new Point(comboX, thisY);
+        _cmbUpsOutputOffDelay.Size = new Size(64, 24);
+        _cmbUpsOutputOffDelay.Location = new Point(comboX, currentY);
         _cmbUpsOutputOffDelay.Items.Clear();
         // Invariant culture keeps the decimal point as "." in every locale. "0.#" shows 2.0 as "2"
         // and 1.5 as "1.5". The item order matches UpsOutputOffDelayChoices, and the handler below
@@ -259,11 +259,11 @@ public partial class MainForm : Form
             Font = bodyFont,
             ForeColor = ColorTextPrimary,
             AutoSize = true,
-            Location = new Point(comboX + _cmbUpsOutputOffDelay.Width + 8, thisY + 4)
+            Location = new Point(comboX + _cmbUpsOutputOffDelay.Width + 8, currentY + 4)
         };
-        thisY += 32;
+        currentY += 32;
 
-        int unitY = thisY;
+        int unitY = currentY;
         string unitInfoText = Loc.T("自動關機/休眠時,UPS 會在設定時間後切斷輸出以保留電池電力;市電恢復後約 3 分鐘自動恢復供電。部分機型不支援此功能,會自動略過。");
         int unitInfoMaxWidth = pageContentWidth - PageX;
         int unitInfoHeight = MeasureWrappedHeight(unitInfoText, hintFont, unitInfoMaxWidth);
@@ -276,25 +276,25 @@ public partial class MainForm : Form
             Size = new Size(unitInfoMaxWidth, unitInfoHeight),
             Location = new Point(x + PageX, unitY)
         };
-        thisY += unitInfoHeight + 20;
+        currentY += unitInfoHeight + 20;
 
-        var lblGraceSuffix = new Label
+        var lblGracePrefix = new Label
         {
             Text = Loc.T("最後倒數視窗給"),
-            Font = labelDelayPrefix,
+            Font = labelFont,
             ForeColor = ColorTextPrimary,
             AutoSize = true,
-            Location = new Point(x, thisY + 4)
+            Location = new Point(x, currentY + 4)
         };
-        int graceControlX = x + TextRenderer.MeasureText(lblGraceSuffix.Text, labelDelayPrefix).Width + 12;
+        int graceControlX = x + TextRenderer.MeasureText(lblGracePrefix.Text, labelFont).Width + 12;
         // The grace countdown is limited to 5–600 seconds. The stored value is clamped to the same
         // range.
         _numShutdownGraceSeconds.Minimum = 5;
         _numShutdownGraceSeconds.Maximum = 600;
         _numShutdownGraceSeconds.DecimalPlaces = 0;
-        _numShutdownGraceSeconds.Value = (decimal)Math.Min(Math.Max(_settings.ShutdownGraceSeconds, 5), 600);
-        _numShutdownGraceSeconds.Size = new Size(56, PageX);
-        _numShutdownGraceSeconds.Location = new Point(graceControlX, thisY);
+        _numShutdownGraceSeconds.Value = Math.Min(Math.Max(_settings.ShutdownGraceSeconds, 5), 600);
+        _numShutdownGraceSeconds.Size = new Size(56, 24);
+        _numShutdownGraceSeconds.Location = new Point(graceControlX, currentY);
         _numShutdownGraceSeconds.ValueChanged += (_, _) => { _settings.ShutdownGraceSeconds = (int)_numShutdownGraceSeconds.Value; _settings.Save(); UpdateShutdownExampleText(); };
         int graceControlEnd = graceControlX + _numShutdownGraceSeconds.Width + 12;
         string graceSuffixText = Loc.T("秒讓使用者按「取消」中止,逾時未取消才會真的執行");
@@ -302,36 +302,36 @@ public partial class MainForm : Form
         // box's right edge.
         int graceSuffixMaxWidth = pageContentWidth - (graceControlEnd - x);
         int graceSuffixHeight = MeasureWrappedHeight(graceSuffixText, bodyFont, graceSuffixMaxWidth);
-        var lblGraceSuffixEnd = new Label
+        var lblGraceSuffix = new Label
         {
             Text = graceSuffixText,
             Font = bodyFont,
             ForeColor = ColorTextMuted,
             AutoSize = false,
             Size = new Size(graceSuffixMaxWidth, graceSuffixHeight),
-            Location = new Point(graceControlEnd, thisY + 2)
+            Location = new Point(graceControlEnd, currentY + 2)
         };
-        thisY += Math.Max(30, graceSuffixHeight + 2) + 20;
+        currentY += Math.Max(30, graceSuffixHeight + 2) + 20;
 
         // 電池容量關機前強制警告(原在「警示門檻」分頁,關機相關的一起搬過來)
-        AddThresholdRow(page, _numShutdownBatteryPercentThreshold, _chkShutdownBatteryPercentEnabled, x, thisY,
+        AddThresholdRow(page, _numShutdownBatteryPercentThreshold, _chkShutdownBatteryPercentEnabled, x, currentY,
             Loc.T("電池容量降到"), Loc.T("% 時跳出警告詢問是否關機"),
             1, 99, 0,
-            (decimal)_settings.BatteryPercentShutdownThreshold,
+            _settings.BatteryPercentShutdownThreshold,
             v => { _settings.BatteryPercentShutdownThreshold = (int)v; _autoShutdownMonitor.BatteryPercentThreshold = (int)v; },
             _settings.BatteryPercentShutdownEnabled,
             v => { _settings.BatteryPercentShutdownEnabled = v; _autoShutdownMonitor.BatteryPercentTriggerEnabled = v; },
             Loc.T("啟用這項設定"));
         // This leaves room for the threshold row: prefix at y, spin box at y+22, checkbox at y+48,
         // plus spacing.
-        thisY += 90;
+        currentY += 90;
 
         _chkAutoStartOnBoot.Text = Loc.T("開機時自動啟動軟體");
         _chkAutoStartOnBoot.Font = new Font("Segoe UI", 10.5f);
         _chkAutoStartOnBoot.ForeColor = ColorTextPrimary;
         _chkAutoStartOnBoot.AutoSize = true;
         _chkAutoStartOnBoot.Checked = _settings.AutoStartOnBoot;
-        _chkAutoStartOnBoot.Location = new Point(x, thisY);
+        _chkAutoStartOnBoot.Location = new Point(x, currentY);
         _chkAutoStartOnBoot.CheckedChanged += (_, _) =>
         {
             _settings.AutoStartOnBoot = _chkAutoStartOnBoot.Checked;
@@ -339,12 +339,12 @@ public partial class MainForm : Form
             // The setting is saved before the startup registration is changed.
             AppUpdater.SetAutoStartEnabled(_chkAutoStartOnBoot.Checked);
         };
-        thisY += 30;
+        currentY += 30;
 
         _lblShutdownExample.Font = new Font("Segoe UI", 10f, FontStyle.Italic);
         _lblShutdownExample.ForeColor = ColorTextMuted;
         _lblShutdownExample.AutoSize = false;
-        _lblShutdownExample.Location = new Point(x, thisY);
+        _lblShutdownExample.Location = new Point(x, currentY);
         // At this point the label has no width, so the guard inside UpdateShutdownExampleText
         // skips resizing. The next line sets the size once the text exists to be measured.
         UpdateShutdownExampleText();
@@ -363,9 +363,9 @@ public partial class MainForm : Form
         page.Controls.Add(_cmbUpsOutputOffDelay);
         page.Controls.Add(lblOffDelayUnit);
         page.Controls.Add(lblUnitInfo);
-        page.Controls.Add(lblGraceSuffix);
+        page.Controls.Add(lblGracePrefix);
         page.Controls.Add(_numShutdownGraceSeconds);
-        page.Controls.Add(lblGraceSuffixEnd);
+        page.Controls.Add(lblGraceSuffix);
         page.Controls.Add(_chkAutoStartOnBoot);
         page.Controls.Add(_lblShutdownExample);
     }
@@ -381,7 +381,6 @@ public partial class MainForm : Form
         int delayMinutes = (int)_numShutdownDelay.Value;
         int graceSeconds = (int)_numShutdownGraceSeconds.Value;
         bool hibernate = _radioShutdownActionHibernate.Checked;
-        var lbl = _lblShutdownExample;
         // Any language other than "en" or "es" produces the Chinese example.
         string exampleText = Loc.CurrentLanguage switch
         {
@@ -389,7 +388,7 @@ public partial class MainForm : Form
             "es" => $"Ejemplo: la energía eléctrica falla durante {delayMinutes} min → aparece una advertencia → {graceSeconds}s para hacer clic en Cancelar → si no se cancela, el equipo {(hibernate ? "hibernará" : "se apagará")} automáticamente (en total, unos {delayMinutes} min + {graceSeconds}s)",
             _ => $"範例:市電中斷超過 {delayMinutes} 分鐘 → 跳出警告視窗 → {graceSeconds} 秒內可按「取消」中止 → 逾時未取消就自動{(hibernate ? "休眠" : "關機")}(總計約 {delayMinutes} 分鐘 + {graceSeconds} 秒)",
         };
-        lbl.Text = exampleText;
+        _lblShutdownExample.Text = exampleText;
         // The guard covers the first call from BuildShutdownSettings, made before the label is
         // given a width. Measuring against zero width would give a useless height.
         if (_lblShutdownExample.Width > 0)
@@ -434,14 +433,14 @@ public partial class MainForm : Form
 
         AddThresholdRow(page, _numLoadThreshold, _chkLoadWarningEnabled, x, y + 344,
             Loc.T("負載超過"), Loc.T("% 時標示警告"), 1, 100, 0,
-            (decimal)_settings.LoadWarningPercent,
+            _settings.LoadWarningPercent,
             v => _settings.LoadWarningPercent = (int)v,
             _settings.LoadWarningEnabled,
             v => _settings.LoadWarningEnabled = v);
 
         AddThresholdRow(page, _numBatteryCapacityThreshold, _chkBatteryCapacityWarningEnabled, x, y + 430,
             Loc.T("電池容量低於"), Loc.T("% 時標示警告"), 0, 100, 0,
-            (decimal)_settings.BatteryCapacityWarningPercent,
+            _settings.BatteryCapacityWarningPercent,
             v => _settings.BatteryCapacityWarningPercent = (int)v,
             _settings.BatteryCapacityWarningEnabled,
             v => _settings.BatteryCapacityWarningEnabled = v);
@@ -470,7 +469,7 @@ public partial class MainForm : Form
         // The value is clamped for the same reason as elsewhere: an out-of-range Value throws. It
         // is set before ValueChanged is attached, so no save happens at build time.
         control.Value = Math.Min(Math.Max(initialValue, min), max);
-        control.Size = new Size(80, PageX);
+        control.Size = new Size(80, 24);
         control.Location = new Point(x, y + 22);
         // The disabled state must match the checkbox from the start, not only after it is toggled.
         control.Enabled = initialEnabled;

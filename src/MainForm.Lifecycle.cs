@@ -37,7 +37,7 @@ public partial class MainForm : Form
 
         // Header: logo, hero card, and the right column with the buttons and the event log.
         _headerPanel = new Panel { Dock = DockStyle.Top, Height = HeaderHeight, BackColor = ColorHeaderBg };
-        _headerAccentBar = new Panel { Dock = DockStyle.Bottom, Height = SidebarDividerWidth, BackColor = ColorCardBorder };
+        _headerBottomBorder = new Panel { Dock = DockStyle.Bottom, Height = 1, BackColor = ColorCardBorder };
         _picLogo = new PictureBox();
         _lblLogoFallback = new Label();
         _heroPanel = new DoubleBufferedPanel();
@@ -64,7 +64,7 @@ public partial class MainForm : Form
         _pageCurrentStatus = NewPage();
         _pageBasicInfo = NewPage();
         _pageDeviceControl = NewPage();
-        _pageOtherSettings = NewPage();
+        _pageHistory = NewPage();
         _pageSchedule = NewPage();
         _pageShutdownSettings = NewPage();
         _pageAlertThresholds = NewPage();
@@ -248,7 +248,7 @@ public partial class MainForm : Form
             ShowInTaskbar = false;
         }
         // Pages are laid out again here so they use the final scaled sizes.
-        foreach (var page in new[] { _pageDiagram, _pageGauges, _pageBasicInfo, _pageDeviceControl, _pageSchedule, _pageAlertThresholds, _pageShutdownSettings, _pageEmailSettings, _pageOtherSettings, _trendListPanel })
+        foreach (var page in new[] { _pageDiagram, _pageGauges, _pageBasicInfo, _pageDeviceControl, _pageSchedule, _pageAlertThresholds, _pageShutdownSettings, _pageEmailSettings, _pageHistory, _trendListPanel })
         {
             page.PerformLayout();
         }
@@ -267,7 +267,7 @@ public partial class MainForm : Form
                 MinimizeToTray();
             }
             ActiveControl = _btnConnect;
-            foreach (var page in new[] { _pageDiagram, _pageGauges, _pageBasicInfo, _pageDeviceControl, _pageSchedule, _pageAlertThresholds, _pageShutdownSettings, _pageEmailSettings, _pageOtherSettings })
+            foreach (var page in new[] { _pageDiagram, _pageGauges, _pageBasicInfo, _pageDeviceControl, _pageSchedule, _pageAlertThresholds, _pageShutdownSettings, _pageEmailSettings, _pageHistory })
             {
                 // Scroll positions are reset once the window is actually shown.
                 page.AutoScrollPosition = new Point(0, 0);

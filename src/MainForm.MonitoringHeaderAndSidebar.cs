@@ -355,7 +355,7 @@ public partial class MainForm
         _lblLogoFallback.Font = new Font("Segoe UI", 19.5f, FontStyle.Bold | FontStyle.Italic);
         _lblLogoFallback.ForeColor = ColorBrandAccent;
         _lblLogoFallback.AutoSize = true;
-        _lblLogoFallback.Location = new Point(22, PageX);
+        _lblLogoFallback.Location = new Point(22, 24);
         // Exactly one of the logo and the text fallback is visible, depending on whether a logo
         // image was loaded.
         _lblLogoFallback.Visible = _logoImage == null;
@@ -370,7 +370,7 @@ public partial class MainForm
 
         _headerPanel.Controls.Add(_headerRightPanel);
 
-        _headerPanel.Controls.Add(_headerAccentBar);
+        _headerPanel.Controls.Add(_headerBottomBorder);
         // Brought forward after the accent bar is added so that the bar does not cover the logo or
         // its fallback.
         _picLogo.BringToFront();
@@ -475,15 +475,14 @@ public partial class MainForm
 
     private void BuildSidebarAndPages()
     {
-        // These keys must match the _topLevelPages keys below. "other-settings" is the history
-        // page.
+        // These keys must match the _topLevelPages keys below.
         _sidebarNav.AddTopLevelItem("current-status", Loc.T("當前狀態"), null);
         _sidebarNav.AddTopLevelItem("device-control", Loc.T("設備控制"), null);
         _sidebarNav.AddTopLevelItem("alert-thresholds", Loc.T("告警閾值"), null);
         _sidebarNav.AddTopLevelItem("schedule", Loc.T("排程設定"), null);
         _sidebarNav.AddTopLevelItem("shutdown-settings", Loc.T("關機設定"), null);
         _sidebarNav.AddTopLevelItem("email-settings", Loc.T("Email 通知設定"), null);
-        _sidebarNav.AddTopLevelItem("other-settings", Loc.T("歷史紀錄"), null);
+        _sidebarNav.AddTopLevelItem("history", Loc.T("歷史紀錄"), null);
         _sidebarNav.AddTopLevelItem("basic-info", Loc.T("基本資訊"), null);
         _sidebarNav.ItemSelected += SelectSidebarPage;
 
@@ -518,7 +517,7 @@ public partial class MainForm
             ["alert-thresholds"] = _pageAlertThresholds,
             ["shutdown-settings"] = _pageShutdownSettings,
             ["email-settings"] = _pageEmailSettings,
-            ["other-settings"] = _pageOtherSettings
+            ["history"] = _pageHistory
         };
         foreach (var page in _topLevelPages.Values)
             _pageHost.Controls.Add(page);
@@ -538,7 +537,7 @@ public partial class MainForm
         foreach (var pair in _topLevelPages)
             pair.Value.Visible = pair.Key == key;
         // History is reloaded every time its page is opened.
-        if (key == "other-settings")
+        if (key == "history")
             LoadHistoryData();
     }
 

@@ -18,7 +18,7 @@ namespace UpsMonitor
 
             ActiveControl = _btnConnect;
 
-            foreach (var panel in new[] { _pageDiagram, _pageGauges, _pageBasicInfo, _pageDeviceControl, _pageSchedule, _pageAlertThresholds, _pageShutdownSettings, _pageEmailSettings, _pageOtherSettings })
+            foreach (var panel in new[] { _pageDiagram, _pageGauges, _pageBasicInfo, _pageDeviceControl, _pageSchedule, _pageAlertThresholds, _pageShutdownSettings, _pageEmailSettings, _pageHistory })
             {
                 panel.AutoScrollPosition = new Point(0, 0);
             }
@@ -90,7 +90,7 @@ namespace UpsMonitor
                     _softFailureStreakStartedAt ??= DateTime.Now;
                     // After a reopen the window shrinks from 6 to 3 seconds. A success clears both
                     // the streak start and the reset flag.
-                    var softFailureThresholdSeconds = _hasResetSinceLastSuccess ? 3 : 6;
+                    var softFailureThresholdSeconds = _hasResetSinceLastSuccess ? SubsequentResetIntervalSeconds : TransportResetThresholdSeconds;
                     var softFailureDeadline = _softFailureStreakStartedAt.Value.AddSeconds(softFailureThresholdSeconds);
                     // Example: streak began 4 s ago with a 6 s window, so 2 s of budget remain.
                     // Once the deadline has passed, the budget is clamped to zero instead of going
@@ -155,7 +155,7 @@ namespace UpsMonitor
                     // restarts.
                     if (_connectGraceUntil is { } connectGrace && DateTime.Now < connectGrace)
                     {
-                        var softFailureDeadlineSeconds = _hasResetSinceLastSuccess ? 3 : 6;
+                        var softFailureDeadlineSeconds = _hasResetSinceLastSuccess ? SubsequentResetIntervalSeconds : TransportResetThresholdSeconds;
                         if (DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(softFailureDeadlineSeconds))
                         {
                             try { await ReopenTransportLockedAsync(transportWhenStarted); }
@@ -172,14 +172,14 @@ namespace UpsMonitor
                     var noDeviceFound = ex.Message.Contains("裝置沒有連線");
                     // If the message did not already show a missing device, check whether any HID
                     // device with the same vendor and product ID is still enumerated.
-                    if (!noDeviceFound && transportWhenStarted is UsbHidTransport hidHandleStream)
+                    if (!noDeviceFound && transportWhenStarted is UsbHidTransport hidTransport)
                     {
-                        var (vendorId, productId) = (hidHandleStream.VendorId, hidHandleStream.ProductId);
+                        var (vendorId, productId) = (hidTransport.VendorId, hidTransport.ProductId);
                         if (!DeviceList.Local.GetHidDevices().Any(d => d.VendorID == vendorId && d.ProductID == productId)) noDeviceFound = true;
                     }
-                    else if (!noDeviceFound && transportWhenStarted is IndexedStringUsbHidTransport stringIndexReportStream)
+                    else if (!noDeviceFound && transportWhenStarted is IndexedStringUsbHidTransport indexedStringTransport)
                     {
-                        var (vendorId, productId) = (stringIndexReportStream.VendorId, stringIndexReportStream.ProductId);
+                        var (vendorId, productId) = (indexedStringTransport.VendorId, indexedStringTransport.ProductId);
                         if (!DeviceList.Local.GetHidDevices().Any(d => d.VendorID == vendorId && d.ProductID == productId)) noDeviceFound = true;
                     }
                     var noAck = ex.Message.Contains("UPS No Ack");
@@ -197,7 +197,7 @@ namespace UpsMonitor
                         // A missing echo disconnects only after it persists for 3 s. Any other
                         // kind of error resets this streak.
                         _noResponseStreakStartedAt ??= DateTime.Now;
-                        if (DateTime.Now - _noResponseStreakStartedAt.Value >= TimeSpan.FromSeconds(3))
+                        if (DateTime.Now - _noResponseStreakStartedAt.Value >= TimeSpan.FromSeconds(NoResponseDisconnectThresholdSeconds))
                         {
                             ShowMessage(Loc.T("讀取逾時,請重新連接USB數據線。"));
                             _dataLogger?.LogEvent(Loc.T("錯誤"), Loc.T("讀取逾時,請重新連接USB數據線。"), DateTime.Now);
@@ -212,15 +212,15 @@ namespace UpsMonitor
                     // During the self-test grace period, or the first 60 minutes of a battery-low
                     // test, failures are neither shown nor counted.
                     if (_selfTestGraceUntil is { } selfTestGrace && DateTime.Now < selfTestGrace) return;
-                    if (_batteryLowTestActive && _batteryLowTestStartedAt is { } testStarted && DateTime.Now - testStarted < TimeSpan.FromMinutes(60)) return;
+                    if (_batteryLowTestActive && _batteryLowTestStartedAt is { } testStarted && DateTime.Now - testStarted < TimeSpan.FromMinutes(BatteryLowTestMaxGraceMinutes)) return;
 
                     string? shownMessage = null;
                     // A reply cut off before its terminator skips the reopen and the message but
                     // still counts toward auto-disconnect.
                     if (!connectionClosedMidRead)
                     {
-                        var timeoutMessageSeconds = _hasResetSinceLastSuccess ? 3 : 6;
-                        if (DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(timeoutMessageSeconds))
+                        var resetThresholdSeconds = _hasResetSinceLastSuccess ? SubsequentResetIntervalSeconds : TransportResetThresholdSeconds;
+                        if (DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(resetThresholdSeconds))
                         {
                             try { await ReopenTransportLockedAsync(transportWhenStarted); }
                             catch { }
@@ -229,7 +229,7 @@ namespace UpsMonitor
                             _hasResetSinceLastSuccess = true;
                         }
                         // The error is shown only once the current streak is at least 20 s old.
-                        var showTimeoutMessage = DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(20);
+                        var showTimeoutMessage = DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(SoftFailureMessageThresholdSeconds);
                         var message = noAck ? Loc.T("讀取失敗(請重新連線)")
                             : (noEchoBack ? Loc.T("讀取逾時,請重新連接USB數據線。")
                             : Loc.T("讀取失敗: ") + ex.Message);

@@ -53,15 +53,15 @@ public partial class MainForm : Form
         var (pB, lblB) = CreateSecondaryReadout(Loc.T("電池電壓"), "V");
         _valInputVoltage = lblIv; _valOutputVoltage = lblOv; _valFrequency = lblF;
         _valTemperature = lblT; _valLoad = lblL; _valBatteryVoltage = lblB;
-        var rows = new[] { pIv, pOv, pF, pT, pL, pB };
+        var readouts = new[] { pIv, pOv, pF, pT, pL, pB };
         float w = cw / 6f;
-        for (int i = 0; i < rows.Length; i++)
+        for (int i = 0; i < readouts.Length; i++)
         {
             // Positions and widths are truncated, so with cw 879 each readout is 146 px wide,
             // placed at x = 0, 146, 293, 439, 586 and 732.
-            rows[i].Location = new Point((int)(w * i), 0);
-            rows[i].Size = new Size((int)w, statsPanel.Height);
-            statsPanel.Controls.Add(rows[i]);
+            readouts[i].Location = new Point((int)(w * i), 0);
+            readouts[i].Size = new Size((int)w, statsPanel.Height);
+            statsPanel.Controls.Add(readouts[i]);
         }
         _pageDiagram.Controls.Add(statsPanel);
         y += statsPanel.Height + 22;
@@ -424,7 +424,7 @@ public partial class MainForm : Form
             // A null status, or a key that has no match, shows "--".
             double? v = status is null
                 ? null
-                : (double?)(key switch
+                : (key switch
                 {
                     "input" => status.InputVoltage,
                     "output" => status.OutputVoltage,

@@ -125,11 +125,11 @@ public partial class MainForm : Form
     private async Task<string> VerifyAfterResetAsync(int vid, int pid)
     {
         // Give the device time to re-enumerate before polling it.
-        await Task.Delay(TimeSpan.FromSeconds(5));
+        await Task.Delay(TimeSpan.FromSeconds(ResetInitialWaitSeconds));
 
         // The 20 s deadline starts after the 5 s settle delay. In total this gives up about 25 s
         // after the reset, plus whatever the last attempt takes.
-        var deadline = DateTime.Now.AddSeconds(20);
+        var deadline = DateTime.Now.AddSeconds(ResetVerifyBudgetSeconds);
         Exception? lastError = null;
 
         UsbHidTransport? candidate = null;
@@ -179,7 +179,7 @@ public partial class MainForm : Form
                 if (DateTime.Now >= deadline)
                     return $"逾時放棄(最後一次例外: {lastError.GetType().Name}: {lastError.Message})";
 
-                await Task.Delay(TimeSpan.FromSeconds(1));
+                await Task.Delay(TimeSpan.FromSeconds(ResetVerifyRetryGapSeconds));
             }
         }
         finally
@@ -405,7 +405,7 @@ public partial class MainForm : Form
 
         _gaugeInputVoltage.SetValue(status.InputVoltage);
         _gaugeOutputVoltage.SetValue(status.OutputVoltage);
-        _gaugeLoad.SetValue(status.OutputCurrentPercent is { } loadVal ? (double)loadVal : (double?)null);
+        _gaugeLoad.SetValue(status.OutputCurrentPercent is { } loadVal ? loadVal : (double?)null);
         _gaugeFrequency.SetValue(status.InputFrequency);
         _gaugeTemperature.SetValue(DisplayTemperature(status.Temperature));
         _gaugeBatteryCapacity.SetValue(batteryPercent);
@@ -683,6 +683,6 @@ public partial class MainForm : Form
     /// </summary>
     private async void OnToggleConnectionClick(object? sender, EventArgs e) => await ToggleConnectionAsync(true);
     private async void OnPollTimerTick(object? sender, EventArgs e) => await PollAsync();
-    private async void OnHeartbeatTimerTick(object? sender, EventArgs e) => await AutoReconnectIfDisconnectedAsync();
+    private async void OnAutoReconnectTimerTick(object? sender, EventArgs e) => await AutoReconnectIfDisconnectedAsync();
     private void OnTrendPulseTimerTick(object? sender, EventArgs e) => TickTrendPulse();
 }

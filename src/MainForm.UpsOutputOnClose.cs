@@ -14,19 +14,19 @@ public partial class MainForm : Form
         if (transport is null) return;
 
         var delayMinutes = _settings.UpsOutputOffDelayMinutes;
-        // The literal 3 in each message must match the restore delay passed to ShutdownAndRestore
-        // below, or the log will state a different delay than the one sent.
+        // Each message states UpsOutputRestoreMinutes, the restore delay passed to ShutdownAndRestore
+        // below, so the log states the delay that was sent.
         var details = Loc.CurrentLanguage switch
         {
-            "en" => $"Told the UPS to turn off its output in {delayMinutes:0.#} minute(s); power will be restored about {3} minutes after utility power returns",
-            "es" => $"Se indicó al UPS que apague su salida en {delayMinutes:0.#} minuto(s); la energía se restablecerá unos {3} minutos después de que vuelva la energía eléctrica",
-            _ => $"已通知 UPS 在 {delayMinutes:0.#} 分鐘後關閉輸出,市電恢復後約 {3} 分鐘自動恢復供電"
+            "en" => $"Told the UPS to turn off its output in {delayMinutes:0.#} minute(s); power will be restored about {UpsOutputRestoreMinutes} minutes after utility power returns",
+            "es" => $"Se indicó al UPS que apague su salida en {delayMinutes:0.#} minuto(s); la energía se restablecerá unos {UpsOutputRestoreMinutes} minutos después de que vuelva la energía eléctrica",
+            _ => $"已通知 UPS 在 {delayMinutes:0.#} 分鐘後關閉輸出,市電恢復後約 {UpsOutputRestoreMinutes} 分鐘自動恢復供電"
         };
         try
         {
             await SendCommandLockedAsync(
                 transport,
-                MegatecCommands.ShutdownAndRestore(delayMinutes, 3));
+                MegatecCommands.ShutdownAndRestore(delayMinutes, UpsOutputRestoreMinutes));
             _dataLogger?.LogEvent(Loc.T("自動關機"), details, DateTime.Now);
         }
         catch (TimeoutException)

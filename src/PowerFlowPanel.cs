@@ -114,7 +114,7 @@ public class PowerFlowPanel : Panel
         bool acBatteryPowered = utilityFaultImmediate || testingInProgress;
         // Bypass is not shown while output runs from battery, even if the status reports it.
         bool bypassActive = deviceOk && _status!.BypassActive && !acBatteryPowered;
-        bool bypassAcMode = false; // true = 升壓(輸出高於輸入)
+        bool bypassAcBoost = false; // true = 升壓(輸出高於輸入)
         bool bypassAcBuck = false; // true = 降壓(輸出低於輸入)
         if (bypassActive && _status!.InputVoltage is { } inputVoltage && _status.OutputVoltage is { } outputVoltage)
         {
@@ -123,10 +123,10 @@ public class PowerFlowPanel : Panel
             // 220 V, output 230 V gives delta 10 > 4.6, which means boost.
             double acTolerance = Math.Max(3.0, outputVoltage * 0.02);
             double delta = outputVoltage - inputVoltage;
-            bypassAcMode = delta > acTolerance;
+            bypassAcBoost = delta > acTolerance;
             bypassAcBuck = delta < -acTolerance;
         }
-        bool bypassAcNeutral = bypassActive && !bypassAcMode && !bypassAcBuck;
+        bool bypassAcNeutral = bypassActive && !bypassAcBoost && !bypassAcBuck;
         bool upsFaulted = deviceOk && _status!.UpsFailed;
 
         Color batteryColor = utilityFaultImmediate ? ColorBrandRed
@@ -208,7 +208,7 @@ public class PowerFlowPanel : Panel
         }
         else
         {
-            DrawTransformerBox(g, pBypassMid, bypassColor, bypassAcMode ? Loc.T("升壓") : Loc.T("降壓"), s, labelZoom);
+            DrawTransformerBox(g, pBypassMid, bypassColor, bypassAcBoost ? Loc.T("升壓") : Loc.T("降壓"), s, labelZoom);
         }
 
         string batteryVoltageText = _status?.BatteryVoltage is { } bv ? $"{bv:0.00} V" : "--";
@@ -294,25 +294,25 @@ public class PowerFlowPanel : Panel
         g.DrawRectangle(ring, rect.X, rect.Y, rect.Width, rect.Height);
 
         using Pen iconPen = new(ColorTextPrimary, 1.6f * s);
-        // cx is where the sine wave starts and ox is where the two DC bars start. Each is 12·s
+        // waveX is where the sine wave starts and barsX is where the two DC bars start. Each is 12·s
         // wide, inset 6·s from the box edge. The rectifier puts the wave on the left and the bars
         // on the right; the inverter mirrors this.
-        float cx = isRectifier ? rect.X + 6 * s : rect.Right - 6 * s - 12 * s;
-        float ox = isRectifier ? rect.Right - 6 * s - 12 * s : rect.X + 6 * s;
+        float waveX = isRectifier ? rect.X + 6 * s : rect.Right - 6 * s - 12 * s;
+        float barsX = isRectifier ? rect.Right - 6 * s - 12 * s : rect.X + 6 * s;
 
         using GraphicsPath wave = new();
-        wave.AddBezier(cx, center.Y,
-                       cx + 3 * s, center.Y - 6 * s,
-                       cx + 6 * s, center.Y + 6 * s,
-                       cx + 9 * s, center.Y);
-        wave.AddBezier(cx + 9 * s, center.Y,
-                       cx + 9 * s, center.Y - 6 * s,
-                       cx + 12 * s, center.Y + 6 * s,
-                       cx + 12 * s, center.Y);
+        wave.AddBezier(waveX, center.Y,
+                       waveX + 3 * s, center.Y - 6 * s,
+                       waveX + 6 * s, center.Y + 6 * s,
+                       waveX + 9 * s, center.Y);
+        wave.AddBezier(waveX + 9 * s, center.Y,
+                       waveX + 9 * s, center.Y - 6 * s,
+                       waveX + 12 * s, center.Y + 6 * s,
+                       waveX + 12 * s, center.Y);
         g.DrawPath(iconPen, wave);
 
-        g.DrawLine(iconPen, ox, center.Y - 5 * s, ox + 12 * s, center.Y - 5 * s);
-        g.DrawLine(iconPen, ox, center.Y + 5 * s, ox + 12 * s, center.Y + 5 * s);
+        g.DrawLine(iconPen, barsX, center.Y - 5 * s, barsX + 12 * s, center.Y - 5 * s);
+        g.DrawLine(iconPen, barsX, center.Y + 5 * s, barsX + 12 * s, center.Y + 5 * s);
 
         string name = isRectifier ? Loc.T("整流") : Loc.T("換流");
         DrawCenteredLabelBlock(g, center.X, center.Y + half + 6 * s, name, null, null, s, zoom);
