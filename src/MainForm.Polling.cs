@@ -90,8 +90,7 @@ namespace UpsMonitor
                     _softFailureStreakStartedAt ??= DateTime.Now;
                     // After a reopen the window shrinks from 6 to 3 seconds. A success clears both
                     // the streak start and the reset flag.
-                    var softFailureThresholdSeconds = _hasResetSinceLastSuccess ? SubsequentResetIntervalSeconds : TransportResetThresholdSeconds;
-                    var softFailureDeadline = _softFailureStreakStartedAt.Value.AddSeconds(softFailureThresholdSeconds);
+                    var softFailureDeadline = _softFailureStreakStartedAt.Value.AddSeconds(ResetThresholdSeconds);
                     // Example: streak began 4 s ago with a 6 s window, so 2 s of budget remain.
                     // Once the deadline has passed, the budget is clamped to zero instead of going
                     // negative.
@@ -155,8 +154,7 @@ namespace UpsMonitor
                     // restarts.
                     if (_connectGraceUntil is { } connectGrace && DateTime.Now < connectGrace)
                     {
-                        var softFailureDeadlineSeconds = _hasResetSinceLastSuccess ? SubsequentResetIntervalSeconds : TransportResetThresholdSeconds;
-                        if (DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(softFailureDeadlineSeconds))
+                        if (DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(ResetThresholdSeconds))
                         {
                             try { await ReopenTransportLockedAsync(transportWhenStarted); }
                             catch { }
@@ -219,8 +217,7 @@ namespace UpsMonitor
                     // still counts toward auto-disconnect.
                     if (!connectionClosedMidRead)
                     {
-                        var resetThresholdSeconds = _hasResetSinceLastSuccess ? SubsequentResetIntervalSeconds : TransportResetThresholdSeconds;
-                        if (DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(resetThresholdSeconds))
+                        if (DateTime.Now - _softFailureStreakStartedAt!.Value >= TimeSpan.FromSeconds(ResetThresholdSeconds))
                         {
                             try { await ReopenTransportLockedAsync(transportWhenStarted); }
                             catch { }

@@ -111,6 +111,9 @@ public partial class MainForm : Form
     /// </summary>
     private const int SubsequentResetIntervalSeconds = 3;
     private bool _hasResetSinceLastSuccess = false;
+    // The soft-failure window: TransportResetThresholdSeconds until the first reopen, then
+    // SubsequentResetIntervalSeconds until a poll succeeds.
+    private int ResetThresholdSeconds => _hasResetSinceLastSuccess ? SubsequentResetIntervalSeconds : TransportResetThresholdSeconds;
     // Continuous *unresponsive* streak that signals a cable/adapter actually got pulled — no poll
     // has been getting a response for this long, so there is almost certainly nothing left to
     // talk to.  Hard-disconnect early rather than waiting for the 15-failure threshold.
